@@ -6,6 +6,7 @@ using System.Threading;
 using System.Diagnostics;
 using System.Collections.Generic;
 using System.Linq;
+using TelemetryNet;
 
 namespace BgApiDriver
 {
@@ -132,18 +133,18 @@ namespace BgApiDriver
         // checks if address is a reset vector on dsPIC33F or PIC24H 
         // programming after this address will cause device flag flash error bits
         // which will not allow device programming and cause an Oscillator Fail trap.
-        Boolean CheckAddressClash(UInt32 Address, common.eFamily Family)
+        Boolean CheckAddressClash(UInt32 Address, eFamily Family)
         {
             // Returns false only for word address 0x400 on the listed families. Every other
             // address or family passes.
             switch (Family)
             {
-                case common.eFamily.PIC24H:
-                case common.eFamily.dsPIC33F:
-                case common.eFamily.PIC24E:
-                case common.eFamily.dsPIC33E:
-                case common.eFamily.PIC24FK:
-                case common.eFamily.PIC24F:
+                case eFamily.PIC24H:
+                case eFamily.dsPIC33F:
+                case eFamily.PIC24E:
+                case eFamily.dsPIC33E:
+                case eFamily.PIC24FK:
+                case eFamily.PIC24F:
                     if (Address == 0x400)
                         return false;
                     else
@@ -157,16 +158,16 @@ namespace BgApiDriver
         /// CheckAddressClash2 makes sure that the data being programmed 
         /// does not start at the beginning of the device memory map
         /// </summary>
-        Boolean CheckAddressClash2(UInt32 Address, Byte[] pData, int baseN, common.eFamily family)
+        Boolean CheckAddressClash2(UInt32 Address, Byte[] pData, int baseN, eFamily family)
         {
             switch (family)
             {
-                case common.eFamily.PIC24H:
-                case common.eFamily.PIC24F:
-                case common.eFamily.PIC24E:
-                case common.eFamily.dsPIC33E:
-                case common.eFamily.PIC24FK:
-                case common.eFamily.dsPIC33F:
+                case eFamily.PIC24H:
+                case eFamily.PIC24F:
+                case eFamily.PIC24E:
+                case eFamily.dsPIC33E:
+                case eFamily.PIC24FK:
+                case eFamily.dsPIC33F:
                     // For these families, a non-blank word (not 0xFFFF) in 0x200..0xBFF is
                     // rejected. Blank filler in that range is allowed.
                     if ((Address >= 0x200) && (Address < 0xC00) && (common.Hex4ToUInt16(pData, baseN) != 0xffff))
@@ -180,13 +181,13 @@ namespace BgApiDriver
         /// CheckAddressClash3 makes sure that the data being programmed 
         /// does not start at the start of the Config Bits memory map
         /// </summary>
-        Boolean CheckAddressClash3(UInt32 Address, Byte[] pData, int baseN, common.eFamily Family, UInt32 ConfigPage, UInt32 ConfigWord)
+        Boolean CheckAddressClash3(UInt32 Address, Byte[] pData, int baseN, eFamily Family, UInt32 ConfigPage, UInt32 ConfigWord)
         {
             switch (Family)
             {
-                case common.eFamily.PIC24F:
-                case common.eFamily.PIC24E:
-                case common.eFamily.dsPIC33E:
+                case eFamily.PIC24F:
+                case eFamily.PIC24E:
+                case eFamily.dsPIC33E:
                     // With config-bit programming on, everything passes. Otherwise, non-blank data
                     // from ConfigPage up to but excluding ConfigWord fails.
                     if (m_ConfigBitEnable == true)
@@ -199,7 +200,7 @@ namespace BgApiDriver
         }
 
 
-        Boolean SkipRowPM(mem_cMemRow thisRow, common.eFamily Family)
+        Boolean SkipRowPM(mem_cMemRow thisRow, eFamily Family)
         {
             Boolean rowSkip = false;
             UInt32 rowAddress = thisRow.GetRowAddress();
@@ -214,9 +215,9 @@ namespace BgApiDriver
 
             switch (Family)
             {
-                case common.eFamily.PIC24F:
-                case common.eFamily.dsPIC33E:
-                case common.eFamily.PIC24E:
+                case eFamily.PIC24F:
+                case eFamily.dsPIC33E:
+                case eFamily.PIC24E:
                     if (m_ConfigBitEnable == false)
                     {
                         // With config bits off, non-empty rows at or above the config page are
@@ -284,7 +285,7 @@ namespace BgApiDriver
         {
             OnAnnounceProgress(0, "Initialising...");
 
-            common.eFamily deviceFamily;
+            eFamily deviceFamily;
             Byte[] pData = new Byte[BUFFER_SIZE];
             int page = 0;
             UInt32 row_num;
@@ -496,11 +497,11 @@ namespace BgApiDriver
                 int row_size;
                 // The read below must request exactly the reply length, row_size * 3 bytes, so
                 // this size has to match the target.
-                if (deviceFamily == common.eFamily.dsPIC30F)
+                if (deviceFamily == eFamily.dsPIC30F)
                     row_size = 32;
                 else
                 {
-                    if (CurrentDevice.fname == common.eFamily.PIC24FK)
+                    if (CurrentDevice.fname == eFamily.PIC24FK)
                         row_size = 128;
                     else if (CurrentDevice.SmallRAM == true)
                         row_size = 256;
@@ -600,7 +601,7 @@ namespace BgApiDriver
                     }
                 }
 
-                    if ((pageBuffer[page].GetRowType() == eType.Configuration) && (pageBuffer[page].GetRowNumber() == 0) && (deviceFamily == common.eFamily.PIC24H))
+                    if ((pageBuffer[page].GetRowType() == eType.Configuration) && (pageBuffer[page].GetRowNumber() == 0) && (deviceFamily == eFamily.PIC24H))
                         Debug.WriteLine("Config Bits sent.\r\n");
 
                 // Progress runs from 2 to 51 in this phase. For example, page 43 gives 2 + 2107/86
@@ -736,37 +737,37 @@ namespace BgApiDriver
 
             String fname;
 
-            common.eFamily newfname;
+            eFamily newfname;
             // Family names compare case-insensitively and must match exactly. An unknown family
             // drops the line without an error.
             if (String.Compare(fname = ProcessorFamily, "dsPIC30F", true) == 0)
             {
-                newfname = common.eFamily.dsPIC30F;
+                newfname = eFamily.dsPIC30F;
 
             }
             else if (String.Compare(fname, "dsPIC33F", true) == 0)
             {
-                newfname = common.eFamily.dsPIC33F;
+                newfname = eFamily.dsPIC33F;
             }
             else if (String.Compare(fname, "PIC24H", true) == 0)
             {
-                newfname = common.eFamily.PIC24H;
+                newfname = eFamily.PIC24H;
             }
             else if (String.Compare(fname, "PIC24F", true) == 0)
             {
-                newfname = common.eFamily.PIC24F;
+                newfname = eFamily.PIC24F;
             }
             else if (String.Compare(fname, "PIC24FK", true) == 0)
             {
-                newfname = common.eFamily.PIC24FK;
+                newfname = eFamily.PIC24FK;
             }
             else if (String.Compare(fname, "PIC24E", true) == 0)
             {
-                newfname = common.eFamily.PIC24E;
+                newfname = eFamily.PIC24E;
             }
             else if (String.Compare(fname, "dsPIC33E", true) == 0)
             {
-                newfname = common.eFamily.dsPIC33E;
+                newfname = eFamily.dsPIC33E;
             }
             else
             {
@@ -777,7 +778,7 @@ namespace BgApiDriver
             AddDevice(devname, devID, processId, newfname, devMemory, flag);
         }
 
-        void AddDevice(String a_name, int a_Id, int a_PID, common.eFamily a_fname, int a_num, Boolean a_flag)
+        void AddDevice(String a_name, int a_Id, int a_PID, eFamily a_fname, int a_num, Boolean a_flag)
         {
             device newdevice = new device(a_name, a_Id, a_PID, a_fname, a_num, a_flag);
             devices.Add(newdevice);

@@ -1,5 +1,6 @@
 using System;
 using System.IO.Ports;
+using TelemetryNet;
 
 namespace BgApiDriver
 {
@@ -7,14 +8,14 @@ namespace BgApiDriver
     {
         public string name;
         public int Id;
-        public common.eFamily fname;
+        public eFamily fname;
         public UInt32 ConfigPage;
         public UInt32 ConfigWord;
         public int revision;
         public int ProcessID;
 	 public Boolean SmallRAM;	//Some PIC24F 64k devices have 16k RAM
 
-        public device(string a_name, int a_Id, int a_PID, common.eFamily a_fname, int a_num, Boolean a_SmallRAM)
+        public device(string a_name, int a_Id, int a_PID, eFamily a_fname, int a_num, Boolean a_SmallRAM)
         {
             this.Id = a_Id;
             this.name = a_name;

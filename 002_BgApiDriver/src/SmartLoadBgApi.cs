@@ -934,7 +934,7 @@ namespace BgApiDriver
         {
             string fileName = Encoding.ASCII.GetString(bytes);
 
-            int nullPos = fileName.IndexOf("\x0000");
+            int nullPos = fileName.IndexOf('\0');
 
             if (nullPos > -1)
             {

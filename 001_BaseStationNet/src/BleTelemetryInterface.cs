@@ -213,15 +213,19 @@ namespace BaseStationNet
 
         private DeviceVersion GetVersion(UInt64 address)
         {
-            // The first call for an address stores DeviceVersion.Zero and returns it; later calls
-            // return whatever is stored.
-            if(TransmitterVersions.ContainsKey(address) == false)
+            // The first call for an address stores DeviceVersion.Zero, starts fetching the real
+            // version and returns Zero; later calls return whatever is stored.
+            lock (TransmitterVersions)
             {
-                BackgroundWorker versionFetcher = new BackgroundWorker();
-                versionFetcher.DoWork += new DoWorkEventHandler(versionFetcher_DoWork);
-                TransmitterVersions[address] = DeviceVersion.Zero;
+                if(TransmitterVersions.ContainsKey(address) == false)
+                {
+                    BackgroundWorker versionFetcher = new BackgroundWorker();
+                    versionFetcher.DoWork += new DoWorkEventHandler(versionFetcher_DoWork);
+                    TransmitterVersions[address] = DeviceVersion.Zero;
+                    versionFetcher.RunWorkerAsync(address);
+                }
+                return TransmitterVersions[address];
             }
-            return TransmitterVersions[address];
         }
 
         void versionFetcher_DoWork(object sender, DoWorkEventArgs e)
@@ -230,14 +234,23 @@ namespace BaseStationNet
             SmartLoadBgApi.VersionInfo data = bgApi.GetTransmitterVersionInfo(address);
             // A null answer removes the entry, so the next GetVersion call treats the address as
             // unknown again.
-            if (data != null)
+            lock (TransmitterVersions)
             {
-                TransmitterVersions[address] = data.SoftwareVersion;
+                if (data != null)
+                {
+                    TransmitterVersions[address] = data.SoftwareVersion;
+                }
+                else
+                {
+                    TransmitterVersions.Remove(address);
+                }
             }
-            else
-            {
-                TransmitterVersions.Remove(address);
-            }
+        }
+
+        public override bool SendResetOverload(ulong address, bool confirmReceipt, uint originalSenderAddress)
+        {
+            return bgApi.SendDeviceCommand(address, SmartLoadBgApi.BLE_SL_COMMANDS.BLE_SL_CMD_INTERNAL, confirmReceipt,
+                (byte)SmartLoadBgApi.BLE_SL_INT_COMMANDS.BLE_SL_INT_CMD_RESET_OVERLOAD);
         }
 
         internal override bool SendResetPeak(UInt64 address, bool resetOverload, bool confirmReceipt, uint originalSenderAddress)
@@ -435,7 +448,7 @@ namespace BaseStationNet
         {
             // The restart always asks for confirmation and carries an empty payload, whatever
             // confirmReceipt says.
-            return bgApi.SendDeviceCommand(Address, SmartLoadBgApi.BLE_SL_COMMANDS.SL_CMD_RESTART, true, new byte[]{});
+            return bgApi.SendDeviceCommand(Address, SmartLoadBgApi.BLE_SL_COMMANDS.BLE_SL_CMD_RESET_DEVICE, true, new byte[]{});
 
         }
 
@@ -470,12 +483,12 @@ namespace BaseStationNet
                 {
                     // Internal settings go through SL_CMD_INTERNAL with 2 ahead of the setting
                     // byte; plain settings send only the setting byte.
-                    success = bgApi.SendDeviceGetCommand(address, SmartLoadBgApi.BLE_SL_COMMANDS.SL_CMD_INTERNAL,
+                    success = bgApi.SendDeviceGetCommand(address, SmartLoadBgApi.BLE_SL_COMMANDS.BLE_SL_CMD_INTERNAL,
                         out data, new byte[] { 2, bleConfig });
                 }
                 else
                 {
-                    success = bgApi.SendDeviceGetCommand(address, SmartLoadBgApi.BLE_SL_COMMANDS.SL_CMD_GET_SETTING,
+                    success = bgApi.SendDeviceGetCommand(address, SmartLoadBgApi.BLE_SL_COMMANDS.BLE_SL_CMD_GET_SETTING,
                         out data, new byte[] { bleConfig });
                 }
                 if (success == true)
@@ -589,9 +602,9 @@ namespace BaseStationNet
         static Dictionary<ConfigValueTypes, SmartLoadBgApi.BLE_SL_SETTINGS> 
             ConfigMap = new Dictionary<ConfigValueTypes, SmartLoadBgApi.BLE_SL_SETTINGS>
         {
-            { ConfigValueTypes.ConfigValue_FriendlyName, SmartLoadBgApi.BLE_SL_SETTINGS.SL_SET_NAME},
-            { ConfigValueTypes.ConfigValue_BootloaderType, SmartLoadBgApi.BLE_SL_SETTINGS.SL_SET_HW_VER},
-            { ConfigValueTypes.ConfigValue_BootloaderVersion, SmartLoadBgApi.BLE_SL_SETTINGS.SL_SET_BL_VER}
+            { ConfigValueTypes.ConfigValue_FriendlyName, SmartLoadBgApi.BLE_SL_SETTINGS.BLE_SL_SETTING_NAME},
+            { ConfigValueTypes.ConfigValue_BootloaderType, SmartLoadBgApi.BLE_SL_SETTINGS.BLE_SL_SETTING_BOOTLOADER_TYPE},
+            { ConfigValueTypes.ConfigValue_BootloaderVersion, SmartLoadBgApi.BLE_SL_SETTINGS.BLE_SL_SETTING_BOOTLOADER_VERSION}
         };
 
         /// <summary>

@@ -436,6 +436,10 @@ namespace BaseStationNet
         public override void UpdateFirmware(ulong address, string firmwareFilename)
         {
             BleBootloader boot = new BleBootloader(bgApi, address);
+            boot.AnnounceProgress = (sender, perc, message) =>
+                OnFirmwareUpdateProgressAnnounced(new FirmwareUpdateProgressAnnouncedEventArgs { Percentage = perc, Message = message });
+            boot.AnnounceResult = (sender, result, message) =>
+                OnFirmwareUpdateComplete(new FirmwareUpdateCompleteEventArgs { Result = result, Message = message });
             boot.doProgram(firmwareFilename, false);
         }
 

@@ -54,15 +54,15 @@ namespace BaseStationNet {
             return uiElement;
         }
 
-        public static T FadeIn<T>(this T uiElement, int durationInMilliseconds) where T : UIElement {
+        public static T FadeIn<T>(this T uiElement, int durationInMilliseconds = 333) where T : UIElement {
             return FadeFromTo(uiElement, 0, 1, UIElement.OpacityProperty, durationInMilliseconds, false, true, false);
         }
 
-        public static T FadeOut<T>(this T uiElement, int durationInMilliseconds) where T : UIElement {
+        public static T FadeOut<T>(this T uiElement, int durationInMilliseconds = 333) where T : UIElement {
             return FadeFromTo(uiElement, 1, 0, UIElement.OpacityProperty, durationInMilliseconds, false, false, true);
         }
 
-        public static T FadeOutAndRemove<T>(this T uiElement, int durationInMilliseconds) where T : UIElement {
+        public static T FadeOutAndRemove<T>(this T uiElement, int durationInMilliseconds = 333) where T : UIElement {
             return FadeFromTo(uiElement, 1, 0, UIElement.OpacityProperty, durationInMilliseconds, false, false, false, true);
         }
 

@@ -513,7 +513,8 @@ namespace BaseStationNet
             ExcelNamedRange newRange = new ExcelNamedRange(range.Name,
                 (ExcelWorksheet)null,
                 range.Worksheet,
-                new ExcelAddress(range.Start.Row, range.Start.Column, rowNumber, range.End.Column).Address);
+                new ExcelAddress(range.Start.Row, range.Start.Column, rowNumber, range.End.Column).Address,
+                p.Workbook.Names.Count);
 
             // The old name is removed before the new one is added, because the names collection
             // would otherwise hold the same name twice.

@@ -817,7 +817,7 @@ namespace BaseStationNet
 			{
 				if (!e.Result)
 				{
-					ShowMessageBox(string.Format(Properties.Resources.AnErrorOccurredUpdatingTheFirmware0PleaseTryAgainIf, e.Message), Properties.Resources.FirmwareUpdateError, MessageBoxButton.OK, MessageBoxImage.Error);
+					ShowMessageBox(string.Format(Properties.Resources.AnErrorOccurredUpdatingTheFirmware0PleaseTryAgainIf, e.Message, Environment.NewLine), Properties.Resources.FirmwareUpdateError, MessageBoxButton.OK, MessageBoxImage.Error);
 				}
 				UpdatingFirmwareCaption.Text = e.Message;
 				UpdatingFirmwareOKButton.Visibility = Visibility.Visible;
@@ -888,7 +888,7 @@ namespace BaseStationNet
 					cell.Logging = e.Logging;
 					cell.ContactLost = false;
 					cell.IsTared = e.IsTared;
-					cell.TransmitterType = (TelemetryNet.Device.TransmitterTypes)e.TransmitterType;
+					cell.TransmitterType = (Device.TransmitterTypes)e.TransmitterType;
 					cell.DeviceChannel = Properties.Settings.Default.Channel;
 					cell.TransmitsInThousandths = e.TransmitsInThousandths;
 					cell.SmoothingEnabled = e.SmoothingEnabled;
@@ -936,7 +936,7 @@ namespace BaseStationNet
 			}));
 		}
 
-		private TelemetryNet.Device.BootloaderType GetBootloaderType(ulong Address, uint originalSenderAddress)
+		private Device.BootloaderType GetBootloaderType(ulong Address, uint originalSenderAddress)
 		{
 			var cell = (from DeviceDetailsControl c in Cells where (c.Address == Address) select c).FirstOrDefault();
 			if (cell == null)
@@ -948,14 +948,14 @@ namespace BaseStationNet
 			bool gotResponse = false;
 			// The config value is asked for up to five times, with 200 ms after each accepted
 			// query. The loop stops as soon as the tile's bootloader type changes from Unchecked.
-			for (int i = 0; i < 5 && cell.BootloaderType == TelemetryNet.Device.BootloaderType.Unchecked; i++)
+			for (int i = 0; i < 5 && cell.BootloaderType == Device.BootloaderType.Unchecked; i++)
 			{
 				var queried = telemetryInterface.AskForConfigValue(Address, 52, true, originalSenderAddress);
 				if (queried)
 				{
 					gotResponse = true;
 					Thread.Sleep(200);
-					if (cell.BootloaderType != TelemetryNet.Device.BootloaderType.Unchecked)
+					if (cell.BootloaderType != Device.BootloaderType.Unchecked)
 					{
 						break;
 					}
@@ -964,9 +964,9 @@ namespace BaseStationNet
 
 			// Unknown means at least one query was accepted but no type came back. Unchecked means
 			// none were accepted, and the worker treats that as no communication.
-			if (cell.BootloaderType == TelemetryNet.Device.BootloaderType.Unchecked && gotResponse)
+			if (cell.BootloaderType == Device.BootloaderType.Unchecked && gotResponse)
 			{
-				return TelemetryNet.Device.BootloaderType.Unknown;
+				return Device.BootloaderType.Unknown;
 			}
 
 			return cell.BootloaderType;
@@ -985,19 +985,19 @@ namespace BaseStationNet
 
 			if (needsRebootingToBootloader)
 			{
-				TelemetryNet.Device.BootloaderType bootloaderType;
+				Device.BootloaderType bootloaderType;
 				try
 				{
 					bootloaderType = GetBootloaderType(address, 0);
 				}
 				catch (NotImplementedException)
 				{
-					bootloaderType = TelemetryNet.Device.BootloaderType.Unknown;
+					bootloaderType = Device.BootloaderType.Unknown;
 				}
 
 				switch (bootloaderType)
 				{
-					case TelemetryNet.Device.BootloaderType.Unchecked:
+					case Device.BootloaderType.Unchecked:
 						{
 							// no response
 							UpdatingFirmwareFail(
@@ -1005,16 +1005,16 @@ namespace BaseStationNet
 								);
 							return;
 						}
-					case TelemetryNet.Device.BootloaderType.SDHexReader:
+					case Device.BootloaderType.SDHexReader:
 						hexReaderUpdate = true;
 						break;
-					case TelemetryNet.Device.BootloaderType.XBeeDirect:
+					case Device.BootloaderType.XBeeDirect:
 					// An Unknown bootloader is handled like XBeeDirect, with a direct update after
 					// the reboot request.
-					case TelemetryNet.Device.BootloaderType.Unknown:
+					case Device.BootloaderType.Unknown:
 						hexReaderUpdate = false;
 						break;
-					case TelemetryNet.Device.BootloaderType.Missing:
+					case Device.BootloaderType.Missing:
 						UpdatingFirmwareFail("The device does not have a bootloader installed. Remote update not possible.");
 						return;
 
@@ -1058,7 +1058,7 @@ namespace BaseStationNet
 				// just do a straight firmware update
 				if (needsRebootingToBootloader)
 				{
-					if (!telemetryInterface.PrepareForFirmwareUpdate(address, true))
+					if (!telemetryInterface.PrepareForFirmwareUpdate(address, true, 0))
 					{
 						UpdatingFirmwareFail(
 							Properties.Resources.CouldnTCommunicateWithDeviceToInstallFirmware
@@ -1425,6 +1425,16 @@ namespace BaseStationNet
 				control.MouseLeave -= hintControl_MouseLeave;
 				control.MouseLeave += hintControl_MouseLeave;
 			}
+		}
+
+		private static void hintControl_MouseEnter(object sender, MouseEventArgs e)
+		{
+			SetHintText(GetHintText((DependencyObject)sender));
+		}
+
+		private static void hintControl_MouseLeave(object sender, MouseEventArgs e)
+		{
+			SetHintText(null);
 		}
 
 		private static Control LastHintControl;

@@ -22,9 +22,15 @@ namespace BaseStation.Tests
             dongle.Transmitters.Add(transmitter);
             api = new SmartLoadBgApi(dongle.PortName);
             api.Open();
+            PutDeviceListInCurrentDirectory();
+        }
 
-            // The bootloader reads devices.txt at CurrentDirectory + "\devices.txt", a name that
-            // on Linux holds the backslash: put the shipped list there.
+        /// <summary>
+        /// The bootloader reads devices.txt at CurrentDirectory + "\devices.txt", a name that on
+        /// Linux holds the backslash: put the shipped list there.
+        /// </summary>
+        internal static void PutDeviceListInCurrentDirectory()
+        {
             string directory = Directory.CreateTempSubdirectory().FullName;
             File.Copy(Path.Combine(AppContext.BaseDirectory, "devices.txt"), directory + "\\devices.txt");
             Environment.CurrentDirectory = directory;

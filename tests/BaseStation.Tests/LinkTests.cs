@@ -182,7 +182,7 @@ namespace BaseStation.Tests
         }
 
         [Fact]
-        public void BootloaderTypeIsAskedForAndTheTransmitterRebootsIntoItsBootloader()
+        public void FirmwareIsUpdatedAfterTheBootloaderTypeIsAskedForAndTheTransmitterReboots()
         {
             transmitter.BootloaderType = 2;
             OpenWithVersion();
@@ -196,6 +196,19 @@ namespace BaseStation.Tests
 
             Assert.True(ble.PrepareForFirmwareUpdate(TransmitterAddress, true, 0));
             Assert.True(transmitter.InBootloader);
+
+            FirmwareUpdateCompleteEventArgs complete = null;
+            int progress = 0;
+            ble.FirmwareUpdateProgressAnnounced += (s, e) => progress = e.Percentage;
+            ble.FirmwareUpdateComplete += (s, e) => complete = e;
+            BootloaderTests.PutDeviceListInCurrentDirectory();
+            string hex = Path.GetTempFileName();
+            File.WriteAllLines(hex, new[] { BootloaderTests.DataRecord(0xC00, 0x0A0B0C), ":00000001FF" });
+
+            ble.UpdateFirmware(TransmitterAddress, hex);
+            Assert.True(complete.Result, complete.Message);
+            Assert.Equal(100, progress);
+            Assert.Equal(0x0A0B0Cu, transmitter.Flash[0xC00]);
         }
     }
 }

@@ -1009,8 +1009,9 @@ namespace BaseStationNet
 						hexReaderUpdate = true;
 						break;
 					case Device.BootloaderType.XBeeDirect:
-					// An Unknown bootloader is handled like XBeeDirect, with a direct update after
-					// the reboot request.
+					case Device.BootloaderType.BluetoothDirect:
+					// An Unknown bootloader is handled like XBeeDirect and BluetoothDirect, with a
+					// direct update after the reboot request.
 					case Device.BootloaderType.Unknown:
 						hexReaderUpdate = false;
 						break;

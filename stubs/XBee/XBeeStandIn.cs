@@ -19,8 +19,8 @@ namespace DeviceStandIns
         public uint SerialNumberLow = 0x40A1B2C3;
         public int Channel = FIRST_CHANNEL;
         /// <summary>
-        /// Noise on channels 12 to 23 in -dBm; ED reports each, plus the module's own noise floor
-        /// on the channel in use.
+        /// Noise on channels 12 to 23 in -dBm; ED reports each, the channel in use 5 dB louder for
+        /// the module's own network on it.
         /// </summary>
         public byte[] NoiseLevels = new byte[12];
 

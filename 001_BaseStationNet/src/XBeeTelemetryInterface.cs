@@ -171,6 +171,13 @@ namespace BaseStationNet
         {
         }
 
+        /// <summary>
+        /// No transmitter protocol runs over this link, so there is nothing to scan for.
+        /// </summary>
+        public override void StartScanning(int numSecondsToScanFor = 12, string networkName = "Default")
+        {
+        }
+
         public override bool SendResetOverload(ulong address, bool confirmReceipt, uint originalSenderAddress)
         {
             return false;

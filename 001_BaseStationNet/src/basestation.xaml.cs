@@ -1281,6 +1281,9 @@ namespace BaseStationNet
 			{
 				if (ShowMessageBox(Properties.Resources.ThisWillCancelTheStabilityTestBeforeItSCompleteAreYou, Properties.Resources.Really, MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
 				{
+					StabilityTestTimer.Stop();
+					StabilityTestInProgress = false;
+					BeginStabilityTestButton.Content = "Begin Stability Test";
 				}
 			}
 			else

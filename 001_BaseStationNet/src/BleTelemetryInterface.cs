@@ -58,8 +58,8 @@ namespace BaseStationNet
                     new EventHandler<SmartLoadBgApi.FileListDownloadCompleteEventArgs>(bgApi_FileListDownloadComplete);
                 bgApi.FileDownloadComplete +=
                     new EventHandler<SmartLoadBgApi.FileDownloadCompleteEventArgs>(bgApi_FileDownloadComplete);
-            // Only BgApiException turns into false; anything thrown by the constructor or handler
-            // wiring propagates.
+            // Only BgApiException turns into false, after the port is closed again; anything thrown
+            // by the constructor or handler wiring propagates.
             try
             {
                 bgApi.Open();
@@ -73,6 +73,7 @@ namespace BaseStationNet
             }
             catch (BgApiException)
             {
+                bgApi.Close();
                 return false;
             }
             return true;
@@ -174,7 +175,7 @@ namespace BaseStationNet
                 forceReading ? TelemetryLink.DeviceType.Gsm : TelemetryLink.DeviceType.Cell,
                 (e.Flags & BLE_FLAGS_IN_BOOTLOADER) != 0, 
                 v,
-                unchecked((byte)e.Rssi), // signal to noise ratio
+                unchecked((byte)-e.Rssi), // signal to noise ratio
                 true, // negotiate baud
                 false, // update channel
                 null);

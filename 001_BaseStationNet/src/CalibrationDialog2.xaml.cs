@@ -117,8 +117,9 @@ namespace BaseStationNet
             // overwriting each other.
             var filename = "Calibration " + CertificateNumberTextbox.Text + " for " + name + " (" + (address & 0xFFFFFFFF).ToString("X8") + ") " + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss") + ".cal";
             
-            // With no backup folder set, the bare filename resolves against the process's current
-            // directory.
+            // Characters a file name cannot hold become underscores. With no backup folder set, the
+            // bare filename resolves against the process's current directory.
+            filename = string.Join("_", filename.Split(System.IO.Path.GetInvalidFileNameChars()));
             if (Properties.Settings.Default.CalibrationFileBackupFolder != "")
             {
                 filename = System.IO.Path.Combine(Properties.Settings.Default.CalibrationFileBackupFolder, filename);
@@ -150,7 +151,7 @@ namespace BaseStationNet
                 xml.Add(new XElement("CalPoint",
                                      new XAttribute("RawValue", pt.RawValue),
                                      new XAttribute("EngValue", pt.EngineeringValue),
-                                     new XAttribute("MvvValue", cal.ConvertRawValuetoMVVValue(pt.RawValue).ToString("0.00000")))
+                                     new XAttribute("MvvValue", cal.ConvertRawValuetoMVVValue(pt.RawValue).ToString("0.00000", System.Globalization.CultureInfo.InvariantCulture)))
                            );
             }
             // True means the caller may carry on: either the save succeeded or the user chose No
@@ -228,7 +229,7 @@ namespace BaseStationNet
                     calibrationLine.RawValue = Convert.ToInt32(pt.Attribute("RawValue").Value);
                     // Stored engineering values are divided by 1000 below when the device uses
                     // thousandths, matching the scaling used on save.
-                    var engValue = DisplayUnit.ExactValueInCurrentDisplayUnits(Convert.ToDouble(pt.Attribute("EngValue").Value));
+                    var engValue = DisplayUnit.ExactValueInCurrentDisplayUnits(Convert.ToDouble(pt.Attribute("EngValue").Value, System.Globalization.CultureInfo.InvariantCulture));
                     calibrationLine.EngValue = DeviceDetails.TransmitsInThousandths ? engValue / 1000 : engValue;
                     // Unlike the byte-array setter, this enables a later point only on a nonzero
                     // raw value, so a point with raw 0 and a nonzero engineering value loads

@@ -109,7 +109,7 @@ namespace BaseStationNet
         }
 
         public static readonly DependencyProperty MVVValueProperty
-            = DependencyProperty.Register("MVVValue", typeof(Double), typeof(CalibrationLine2), new UIPropertyMetadata(-2.0, new PropertyChangedCallback(MVVValueChanged)));
+            = DependencyProperty.Register("MVVValue", typeof(Double), typeof(CalibrationLine2), new UIPropertyMetadata(0.0, new PropertyChangedCallback(MVVValueChanged)));
 
         public Double MVVValue
         {
@@ -188,7 +188,7 @@ namespace BaseStationNet
             XElement calibrationPoint = new XElement("CalibrationPoint",
                 new XAttribute("RawValue", RawValue),
                 new XAttribute("EngValue", EngValue),
-                new XAttribute("MvvValue", MVVValue.ToString("0.00000"))
+                new XAttribute("MvvValue", MVVValue.ToString("0.00000", System.Globalization.CultureInfo.InvariantCulture))
                 );
             return calibrationPoint;
             

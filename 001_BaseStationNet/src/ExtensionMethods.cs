@@ -73,7 +73,7 @@ namespace BaseStationNet {
         }
 
         public static T ExpandRight<T>(this T uiElement, int durationInMilliseconds, double targetWidth) where T : FrameworkElement {
-            return FadeFromTo(uiElement, uiElement.Width, targetWidth, FrameworkElement.WidthProperty, durationInMilliseconds, true, false, false);
+            return FadeFromTo(uiElement, uiElement.Width, targetWidth, FrameworkElement.WidthProperty, durationInMilliseconds, false, false, false);
         }
     }
 }

@@ -45,6 +45,8 @@ namespace BaseStationNet
 			SignalBar.Minimum = -128;
 			if (IsBestChannel)
 				this.Background = Brushes.LimeGreen;
+			else
+				this.ClearValue(BackgroundProperty);
 	}
 
 		public int Signal

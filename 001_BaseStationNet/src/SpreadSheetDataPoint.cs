@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Numerics;
 
@@ -22,8 +23,8 @@ namespace BaseStationNet
 		/// </summary>
 		static char[] commaSeps = new char[] { ',' };
 		/// <summary>
-		/// The three subtractors are applied largest first. Each loop shifts a value down by a
-		/// whole subtractor while it is above half of it, so large unsigned readings fold into a
+		/// The three subtractors are applied largest first. Each loop shifts a value down by whole
+		/// subtractors while it is above half of one, so large unsigned readings fold into a
 		/// signed range.
 		/// </summary>
 		static long subtractor = 71582788;
@@ -70,7 +71,7 @@ namespace BaseStationNet
             {
                 // The format is exact: one fractional-second digit is required, and any other
                 // shape falls to the catch below.
-                TimeStamp = DateTime.ParseExact(CommaSplit[0], "dd/MM/yyyy HH:mm:ss.f", null);
+                TimeStamp = DateTime.ParseExact(CommaSplit[0], "dd/MM/yyyy HH:mm:ss.f", CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
@@ -80,29 +81,29 @@ namespace BaseStationNet
 			double DoubleVal;
 			// Min and max are parsed before the average on purpose, because the fallback average
 			// below is built from them.
-			if (CommaSplit.Count() > 2 && double.TryParse(CommaSplit[2], out DoubleVal))
+			if (CommaSplit.Count() > 2 && double.TryParse(CommaSplit[2], NumberStyles.Float, CultureInfo.InvariantCulture, out DoubleVal))
 			{
 				// BigSubtractor / 2 is integer division on ulong and is compared as a double. With
 				// MidSubtractor, 4294967295 becomes 4294967295 - 4294967296 = -1, which then
 				// passes the smaller loop untouched.
 				while (DoubleVal > BigSubtractor / 2)
-					DoubleVal -= BigSubtractor;
+					DoubleVal = (DoubleVal - BigSubtractor) % BigSubtractor;
 				while (DoubleVal > MidSubtractor / 2)
-					DoubleVal -= MidSubtractor;
+					DoubleVal = (DoubleVal - MidSubtractor) % MidSubtractor;
 				while (DoubleVal > subtractor / 2)
-					DoubleVal -= subtractor;
+					DoubleVal = (DoubleVal - subtractor) % subtractor;
 				// In rlm mode min and max keep raw units while the average is still scaled by
 				// unitMultiplier.
 				MinValue = DoubleVal * (rlmMode ?  1d : unitMultiplier);
 			}
-			if (CommaSplit.Count() > 3 && double.TryParse(CommaSplit[3], out DoubleVal))
+			if (CommaSplit.Count() > 3 && double.TryParse(CommaSplit[3], NumberStyles.Float, CultureInfo.InvariantCulture, out DoubleVal))
 			{
 				while (DoubleVal > BigSubtractor / 2)
-					DoubleVal -= BigSubtractor;
+					DoubleVal = (DoubleVal - BigSubtractor) % BigSubtractor;
 				while (DoubleVal > MidSubtractor / 2)
-					DoubleVal -= MidSubtractor;
+					DoubleVal = (DoubleVal - MidSubtractor) % MidSubtractor;
 				while (DoubleVal > subtractor / 2)
-					DoubleVal -= subtractor;
+					DoubleVal = (DoubleVal - subtractor) % subtractor;
 
 				MaxValue = DoubleVal * (rlmMode ? 1d : unitMultiplier); 
 			}
@@ -111,11 +112,11 @@ namespace BaseStationNet
 			if (CommaSplit.Count() > 1 && BigInteger.TryParse(CommaSplit[1], out TryVal))
 			{
 				while (TryVal > BigSubtractor/2)
-					TryVal -= BigSubtractor;
+					TryVal = (TryVal - BigSubtractor) % BigSubtractor;
 				while (TryVal > MidSubtractor/2)
-					TryVal -= MidSubtractor;
+					TryVal = (TryVal - MidSubtractor) % MidSubtractor;
 				while (TryVal > subtractor/2)
-					TryVal -= subtractor;
+					TryVal = (TryVal - subtractor) % subtractor;
 				AverageValue = (double)TryVal * unitMultiplier;
 			}
 			else
@@ -131,7 +132,7 @@ namespace BaseStationNet
             var CommaSplit = rawData.Split(commaSeps);
             try
             {
-                TimeStamp = DateTime.ParseExact(CommaSplit[0], "dd/MM/yyyy HH:mm:ss.f", null);
+                TimeStamp = DateTime.ParseExact(CommaSplit[0], "dd/MM/yyyy HH:mm:ss.f", CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
@@ -142,11 +143,11 @@ namespace BaseStationNet
 			if (CommaSplit.Count() > 1 && BigInteger.TryParse(CommaSplit[1], out TryVal))
 			{
 				while (TryVal > BigSubtractor/2)
-					TryVal -= BigSubtractor;
+					TryVal = (TryVal - BigSubtractor) % BigSubtractor;
 				while (TryVal > MidSubtractor/2)
-					TryVal -= MidSubtractor;
+					TryVal = (TryVal - MidSubtractor) % MidSubtractor;
 				while (TryVal > subtractor/2)
-					TryVal -= subtractor;
+					TryVal = (TryVal - subtractor) % subtractor;
 				AverageValue = (double)TryVal * unitMultiplier;
 
                 // Min and max here are running extremes over all records so far, not values from
@@ -160,38 +161,42 @@ namespace BaseStationNet
                 minLoad = MinValue;
 			}
 			else
+			{
+				MaxValue = maxLoad;
+				MinValue = minLoad;
 				AverageValue = (MinValue + MaxValue) / 2;
-			if (CommaSplit.Count() > 2 && double.TryParse(CommaSplit[2], out DoubleVal))
+			}
+			if (CommaSplit.Count() > 2 && double.TryParse(CommaSplit[2], NumberStyles.Float, CultureInfo.InvariantCulture, out DoubleVal))
 			{
 				while (DoubleVal > BigSubtractor / 2)
-					DoubleVal -= BigSubtractor;
+					DoubleVal = (DoubleVal - BigSubtractor) % BigSubtractor;
 				while (DoubleVal > MidSubtractor / 2)
-					DoubleVal -= MidSubtractor;
+					DoubleVal = (DoubleVal - MidSubtractor) % MidSubtractor;
 				while (DoubleVal > subtractor / 2)
-					DoubleVal -= subtractor;
+					DoubleVal = (DoubleVal - subtractor) % subtractor;
 				// Roll, yaw and pitch go through the same folding but are never scaled by
 				// unitMultiplier.
 				RollValue = DoubleVal;
 			}
-			if (CommaSplit.Count() > 3 && double.TryParse(CommaSplit[3], out DoubleVal))
+			if (CommaSplit.Count() > 3 && double.TryParse(CommaSplit[3], NumberStyles.Float, CultureInfo.InvariantCulture, out DoubleVal))
 			{
 				while (DoubleVal > BigSubtractor / 2)
-					DoubleVal -= BigSubtractor;
+					DoubleVal = (DoubleVal - BigSubtractor) % BigSubtractor;
 				while (DoubleVal > MidSubtractor / 2)
-					DoubleVal -= MidSubtractor;
+					DoubleVal = (DoubleVal - MidSubtractor) % MidSubtractor;
 				while (DoubleVal > subtractor / 2)
-					DoubleVal -= subtractor;
+					DoubleVal = (DoubleVal - subtractor) % subtractor;
 
 				YawValue = DoubleVal;
 			}
-			if (CommaSplit.Count() > 4 && double.TryParse(CommaSplit[4], out DoubleVal))
+			if (CommaSplit.Count() > 4 && double.TryParse(CommaSplit[4], NumberStyles.Float, CultureInfo.InvariantCulture, out DoubleVal))
 			{
 				while (DoubleVal > BigSubtractor / 2)
-					DoubleVal -= BigSubtractor;
+					DoubleVal = (DoubleVal - BigSubtractor) % BigSubtractor;
 				while (DoubleVal > MidSubtractor / 2)
-					DoubleVal -= MidSubtractor;
+					DoubleVal = (DoubleVal - MidSubtractor) % MidSubtractor;
 				while (DoubleVal > subtractor / 2)
-					DoubleVal -= subtractor;
+					DoubleVal = (DoubleVal - subtractor) % subtractor;
 
 				PitchValue = DoubleVal;
 			}

@@ -58,6 +58,8 @@ namespace BaseStationNet
 			Bitmap bitmap = appIcon.ToBitmap();
 			IntPtr hBitmap = bitmap.GetHbitmap();
 			Icon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+			DeleteObject(hBitmap);
+			bitmap.Dispose();
 			image1.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/BaseStationNet;component/Images/" + Properties.Resources.LogoFilename));
 
 			Instance = this;
@@ -87,6 +89,9 @@ namespace BaseStationNet
 			this.Closing += WindowClosing;
 		}
 
+		[System.Runtime.InteropServices.DllImport("gdi32.dll")]
+		private static extern bool DeleteObject(IntPtr hObject);
+
 		private void WindowClosing(object sender, CancelEventArgs e)
 		{
 			// The centralised logger is stopped when the window closes.
@@ -107,17 +112,17 @@ namespace BaseStationNet
 						Instance.HintText1.Text = hint;
 						Instance.HintText1.FadeIn();
 						Instance.HintText2.FadeOut();
-						Instance.ShowingHint2 = true;
+						Instance.ShowingHint2 = false;
 					}
 				}
 				else
 				{
-					if (Instance.HintText2.Text != hint)
+					if (Instance.HintText1.Text != hint)
 					{
 						Instance.HintText2.Text = hint;
 						Instance.HintText2.FadeIn();
 						Instance.HintText1.FadeOut();
-						Instance.ShowingHint2 = false;
+						Instance.ShowingHint2 = true;
 					}
 				}
 			}
@@ -924,6 +929,11 @@ namespace BaseStationNet
 
 			BackgroundWorker firmwareUpdateWorker = new System.ComponentModel.BackgroundWorker();
 			firmwareUpdateWorker.DoWork += new DoWorkEventHandler(firmwareUpdateWorker_DoWork);
+			// An exception thrown by the update ends it like a failed update.
+			firmwareUpdateWorker.RunWorkerCompleted += (s, args) =>
+			{
+				if (args.Error != null) telemetryInterface_FirmwareUpdateComplete(this, new FirmwareUpdateCompleteEventArgs { Result = false, Message = args.Error.Message });
+			};
 			firmwareUpdateWorker.RunWorkerAsync(new Tuple<ulong, string, bool>(address, filename, needsRebootingToBootloader));
 		}
 
@@ -1226,10 +1236,10 @@ namespace BaseStationNet
 			BackgroundWorker BGW = new BackgroundWorker();
 			BGW.DoWork += delegate (object o1, DoWorkEventArgs e1)
 							{
-								// The worker checks Cells off the UI thread and queues one removal
+								// The worker checks Cells on the UI thread and queues one removal
 								// per pass, 25 ms apart. It loops until no contact-lost, handheld,
 								// bootloader, powered-down or off-network tile remains.
-								while (Cells.Any(c => (c.ContactLost || c.IsHandheld || c.InBootloader || c.PoweredDownCell || (!c.OnThisNetwork))))
+								while ((bool)Dispatcher.Invoke(new Func<bool>(() => Cells.Any(c => (c.ContactLost || c.IsHandheld || c.InBootloader || c.PoweredDownCell || (!c.OnThisNetwork))))))
 								{
 									Dispatcher.BeginInvoke(new Action(() =>
                                 {
@@ -1730,6 +1740,15 @@ namespace BaseStationNet
 			// through the dispatcher and queue behind this handler.
 			BackgroundWorker energyScanWorker = new System.ComponentModel.BackgroundWorker();
 			energyScanWorker.DoWork += new DoWorkEventHandler(energyScanWorker_DoWork);
+			energyScanWorker.RunWorkerCompleted += (s, args) =>
+			{
+				if (args.Error != null)
+				{
+					ShowMessageBox(args.Error.Message, Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+					EnergyScannerScanProgressStackPanel.Visibility = Visibility.Collapsed;
+					EnergyScannerCancelButton.IsEnabled = true;
+				}
+			};
 			energyScanWorker.RunWorkerAsync();
 
 			// remove any existing graph bars

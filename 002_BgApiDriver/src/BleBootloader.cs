@@ -418,6 +418,7 @@ namespace BgApiDriver
                                     Debug.WriteLine(Convert.ToString((int)address, 16));
                                     Debug.WriteLine("\r\n");
                                     hexFile.Close();
+                                    throw new Exception("Configuration bit programming not enabled, but data exists on last page of flash! Enable config bit programming or change hex file.\r\n");
                                 }
 
                                 // insert this data byte to row - check that is is correct address range
@@ -465,8 +466,8 @@ namespace BgApiDriver
             }
             catch (System.Exception e)
             {
-                // This also catches the bootloader clash thrown above and any parse error from a
-                // malformed line.
+                // This also catches the bootloader and config page clashes thrown above and any
+                // parse error from a malformed line.
                 OnAnnounceResult(false, "Exception while reading Hex: " + e.Message + "\r\n");
                 hexFile.Close();
                 return;
@@ -793,12 +794,18 @@ namespace BgApiDriver
             Debug.WriteLine("Loading Device File: " + devname);
 
             StreamReader sr = new StreamReader(devname);
-            string devline;
-            while ((devline = sr.ReadLine()) != null)
+            try
             {
-                ParseDeviceLine(devline);
+                string devline;
+                while ((devline = sr.ReadLine()) != null)
+                {
+                    ParseDeviceLine(devline);
+                }
             }
-            sr.Close();
+            finally
+            {
+                sr.Close();
+            }
 
             Debug.WriteLine("Device File loaded\r\n");
         }

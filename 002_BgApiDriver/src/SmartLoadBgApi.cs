@@ -216,7 +216,7 @@ namespace BgApiDriver
         /// </summary>
         protected override void ble_evt_gap_scan_response(ble_msg_gap_scan_response_evt_t arg)
         {
-            if (arg.packet_type == 0 && arg.data.Length >= 26)
+            if (arg.packet_type == 0 && arg.data.Length >= 29)
             {
                 int START = 3;
 
@@ -341,6 +341,7 @@ namespace BgApiDriver
                 int connection = EstablishConnectionIfNecessary(address);
                 if (connection != -1)
                 {
+                    m_WaitAttClientResponse.Reset();
                     ble_msg_attclient_attribute_write_rsp_t resp = ble_cmd_attclient_attribute_write(connection, (ushort)attHandle, data);
 
                     return WaitForResult((BLE_SL_RESPONSE_CODE)(int)resp.result);
@@ -354,15 +355,16 @@ namespace BgApiDriver
 
         private BLE_SL_RESPONSE_CODE WaitForResult(BLE_SL_RESPONSE_CODE TransmissionResult)
         {
+            // The caller resets the wait handle before sending, so an answer that arrives before
+            // this wait starts is kept.
             BLE_SL_RESPONSE_CODE result = TransmissionResult;
-            RemoteOperationResult = result;
             if (result == BLE_SL_RESPONSE_CODE.BLE_SL_RESPONSE_CODES_OK)
             {
-                m_WaitAttClientResponse.Reset();
                 if (!m_WaitAttClientResponse.WaitOne(5000))
                     return BLE_SL_RESPONSE_CODE.BLE_SL_RESPONSE_CODES_NO_RESPONSE;
+                result = RemoteOperationResult;
             }
-            return RemoteOperationResult;
+            return result;
         }
 
         protected override void ble_evt_attclient_attribute_value(ble_msg_attclient_attribute_value_evt_t arg)
@@ -386,6 +388,7 @@ namespace BgApiDriver
                 {
                     int connection = EstablishConnectionIfNecessary(address);
                     if (connection == -1) { break; }  //Couldn't connect
+                    m_WaitAttClientResponse.Reset();
                     ble_msg_attclient_read_by_handle_rsp_t resp = ble_cmd_attclient_read_by_handle(connection, (ushort)attHandle);
 
                     int transmissionResult = (int)WaitForResult((BLE_SL_RESPONSE_CODE)(int)resp.result);
@@ -422,6 +425,7 @@ namespace BgApiDriver
         /// </summary>
         public byte[] AwaitRemoteIndication()
         {    
+            m_WaitAttClientResponse.Reset();
             BLE_SL_RESPONSE_CODE transmissionResult = WaitForResult(BLE_SL_RESPONSE_CODE.BLE_SL_RESPONSE_CODES_OK);
             
             if ((int)transmissionResult != 0)         //No Error
@@ -439,7 +443,10 @@ namespace BgApiDriver
             if (remote == null)
             {
                 remote = new SmartloadBleRemoteDevice(address, -1);
-                RemoteDevices.Add(remote);
+                lock (connectionLock)
+                {
+                    RemoteDevices.Add(remote);
+                }
             }
 
             remote.ConnectionInUse = true;
@@ -504,6 +511,7 @@ namespace BgApiDriver
                     return null;
                 }
 
+                m_WaitAttClientResponse.Reset();
                 ble_msg_attclient_read_by_type_rsp_t resp = ble_cmd_attclient_read_by_type(connection,
                                                                                            0x0001,
                                                                                            0xFFFF,
@@ -522,9 +530,12 @@ namespace BgApiDriver
 
             if (!address.HasValue)
             {
-                foreach (SmartloadBleRemoteDevice device in RemoteDevices.Where(d => d.IsConnected == true))
+                lock (connectionLock)
                 {
-                    device.ConnectionInUse = false;
+                    foreach (SmartloadBleRemoteDevice device in RemoteDevices.Where(d => d.IsConnected == true))
+                    {
+                        device.ConnectionInUse = false;
+                    }
                 }
             }
             else
@@ -565,9 +576,12 @@ namespace BgApiDriver
             BackgroundWorker worker = sender as BackgroundWorker;
             while (!worker.CancellationPending)
             {
-                foreach (SmartloadBleRemoteDevice device in RemoteDevices.Where(d => (d.IsConnected && !d.ConnectionInUse)))
+                lock (connectionLock)
                 {
-                    DoDisconnect(device);
+                    foreach (SmartloadBleRemoteDevice device in RemoteDevices.Where(d => (d.IsConnected && !d.ConnectionInUse)))
+                    {
+                        DoDisconnect(device);
+                    }
                 }
 
                 Thread.Sleep(500);
@@ -688,14 +702,14 @@ namespace BgApiDriver
         /// </summary>
         public bool SendResetPeak(ulong address, bool resetOverload, bool confirmReceipt)
         {
-            WriteToRemoteCharacteristic(address, TagHandle.WriteTag, new byte[] { 0x04 }, confirmReceipt);
+            BLE_SL_RESPONSE_CODE result = WriteToRemoteCharacteristic(address, TagHandle.WriteTag, new byte[] { 0x04 }, confirmReceipt);
 
-            if (resetOverload)
+            if (resetOverload && result == BLE_SL_RESPONSE_CODE.BLE_SL_RESPONSE_CODES_OK)
             {
-                WriteToRemoteCharacteristic(address, TagHandle.WriteTag, new byte[] { 0xFF, 0x04 }, confirmReceipt);
+                result = WriteToRemoteCharacteristic(address, TagHandle.WriteTag, new byte[] { 0xFF, 0x04 }, confirmReceipt);
             }
             DropConnection(address);
-            return true;
+            return result == BLE_SL_RESPONSE_CODE.BLE_SL_RESPONSE_CODES_OK;
         }
 
         /// <summary>
@@ -777,6 +791,7 @@ namespace BgApiDriver
 
             if (result != BLE_SL_RESPONSE_CODE.BLE_SL_RESPONSE_CODES_OK)
             {
+                DropConnection(address);
                 return null;
             }
 

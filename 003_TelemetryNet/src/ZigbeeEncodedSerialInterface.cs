@@ -84,8 +84,11 @@ namespace TelemetryNet
         public void Flush()
         {
             Thread.Sleep(1000);
-            BufferList.Clear();
-            bufferPointer = 0;
+            lock (this)
+            {
+                BufferList.Clear();
+                bufferPointer = 0;
+            }
         }
 
         private void WriteBytes(byte[] buffer, int numbase, int count)
@@ -100,7 +103,7 @@ namespace TelemetryNet
             int cp = 0;
             config[cp++] = 0X7E; // Start byte
             config[cp++] = 0X00; // Length Hi
-            config[cp++] = 0X00; // Length Lo
+            config[cp++] = 0X06; // Length Lo: frame type, frame ID, "ID" and the two ID bytes
             config[cp++] = 0X08; // Frame Type, AT command
             config[cp++] = 0X01; // Frame ID
             config[cp++] = 0X49; // "I"
@@ -198,8 +201,7 @@ namespace TelemetryNet
         }
 
         /// <summary>
-        /// Consumes exactly one byte and reports whether it equals COMMAND_ACK. The result is not
-        /// checked by WriteBootLoaderPackets.
+        /// Consumes exactly one byte and reports whether it equals COMMAND_ACK.
         /// </summary>
         public bool WaitForAck()
         {
@@ -215,7 +217,8 @@ namespace TelemetryNet
 
         /// <summary>
         /// Sends in chunks of at most 96 bytes. Each chunk after the first waits for the peer's
-        /// ACK, e.g. 200 bytes go as 96, 96, 8 with two waits.
+        /// ACK, e.g. 200 bytes go as 96, 96, 8 with two waits; anything but an ACK ends the
+        /// transfer with an IOException.
         /// </summary>
         public void WriteBootLoaderPackets(byte[] buffer, UInt32 numbase, UInt32 count)
         {
@@ -225,7 +228,10 @@ namespace TelemetryNet
                 if (i != 0)  // Dont Wait for ACK on the first packet
                 {
                     // Wait for Ack
-                    WaitForAck();
+                    if (!WaitForAck())
+                    {
+                        throw new System.IO.IOException("No ACK from peer!");
+                    }
                 }
                 if (length > 96) length = 96;
                 byte[] sendBuffer = ZigbeeifyBuffer(buffer, (int)(i + numbase), (ushort)length);

@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Threading.Tasks;
 using BaseStationNet;
 using Xunit;
 
@@ -143,6 +145,26 @@ namespace BaseStation.Tests
             Assert.Equal(-2.2, motion.RollValue);
             Assert.Equal(3.3, motion.YawValue);
             Assert.Equal(1.1, motion.PitchValue);
+
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                foreach (string name in new[] { "de-DE", "ar-SA" })
+                {
+                    CultureInfo.CurrentCulture = new CultureInfo(name);
+                    var local = new SpreadsheetDataPoint("13/12/2026 00:00:01.0,2,1.5,2.5", 1.0, false);
+                    Assert.Equal(new DateTime(2026, 12, 13, 0, 0, 1), local.TimeStamp);
+                    Assert.Equal(1.5, local.MinValue);
+                    Assert.Equal(2.5, local.MaxValue);
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            var huge = Task.Run(() => new SpreadsheetDataPoint("13/12/2026 00:00:01.0,1" + new string('0', 40) + ",1e300,100", 1.0, false));
+            Assert.True(huge.Wait(5000));
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Ports;
+using DeviceStandIns;
 using TelemetryNet;
 using Xunit;
 
@@ -24,6 +25,27 @@ namespace BaseStation.Tests
                 sum += frame[i];
             }
             Assert.Equal(0xFF, sum);
+        }
+
+        [Fact]
+        public void SetPanIdSendsAnIdAtCommandFrameOfSixBytes()
+        {
+            using (var pty = new PseudoTerminal())
+            using (var port = new SerialPort(pty.SlavePath, 9600))
+            {
+                port.Open();
+                new ZigbeeEncodedSerialInterface(port).SetPanId(0x1234);
+                byte[] frame = new byte[16];
+
+                Assert.Equal(10, pty.Read(frame, 2000));
+                Assert.Equal(new byte[] { 0x7E, 0x00, 0x06, 0x08, 0x01, (byte)'I', (byte)'D', 0x12, 0x34 }, frame[..9]);
+                byte sum = 0;
+                for (int i = 3; i < 3 + frame[2] + 1; i++)
+                {
+                    sum += frame[i];
+                }
+                Assert.Equal(0xFF, sum);
+            }
         }
 
         [Fact]

@@ -34,8 +34,8 @@ namespace TelemetryNet {
 
         public static implicit operator float(DeviceVersion v) {
             // For major 2, minor 150 gives 2.150001 and minor 5 gives 2.050001.
-            if (v.Minor > 99) return (float) v.Major + v.Minor/1000f + 1e-06f;
-            return (float) v.Major + v.Minor/100f + 1e-06f;
+            if (v.Minor > 99) return v.Major + v.Minor/1000f + 1e-06f;
+            return v.Major + v.Minor/100f + 1e-06f;
         }
 
         public bool Equals(DeviceVersion other) {

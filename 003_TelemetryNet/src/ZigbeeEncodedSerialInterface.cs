@@ -48,7 +48,7 @@ namespace TelemetryNet
                 }
                 if ((DateTime.Now - start).TotalSeconds > ReadTimeOutSeconds)
                 {
-                    throw new System.TimeoutException("Timeout reading from port!");
+                    throw new TimeoutException("Timeout reading from port!");
                 }
                 Thread.Sleep(1);
             }
@@ -61,8 +61,8 @@ namespace TelemetryNet
             string hexDigits = "0123456789ABCDEF";
             for (int loop = 0; loop < length; ++loop)
             {
-                hex += hexDigits[((int)data[loop] >> 4) & 0xF];
-                hex += hexDigits[((int)data[loop]) & 0xF];
+                hex += hexDigits[(data[loop] >> 4) & 0xF];
+                hex += hexDigits[data[loop] & 0xF];
                 hex += " ";
             }
             System.Diagnostics.Debug.Print(hex);
@@ -91,15 +91,15 @@ namespace TelemetryNet
             }
         }
 
-        private void WriteBytes(byte[] buffer, int numbase, int count)
+        private void WriteBytes(byte[] buffer, int offset, int count)
         {
-            serialPort.Write(buffer, numbase, count);
+            serialPort.Write(buffer, offset, count);
         }
 
         public void SetPanId(ushort newId)
         {
             // Sized for the largest data frame, although only the first 10 bytes are sent.
-            byte[] config = new byte[ZIGBEE_BUFFER_SIZE + TelemetryNet.ZigbeeEncodedSerialInterface.ZIGBEE_PACKET_OVERHEAD + 1];
+            byte[] config = new byte[ZIGBEE_BUFFER_SIZE + ZIGBEE_PACKET_OVERHEAD + 1];
             int cp = 0;
             config[cp++] = 0X7E; // Start byte
             config[cp++] = 0X00; // Length Hi
@@ -112,7 +112,7 @@ namespace TelemetryNet
             config[cp++] = ByteAccess.LoByte(newId);
             ushort checkSum = 0;
             // The checksum covers everything after the start byte and the two length bytes.
-            for (int i = 0X3; i < cp; i++)
+            for (int i = 3; i < cp; i++)
             {
                 checkSum += config[i];
             }
@@ -128,18 +128,14 @@ namespace TelemetryNet
         /// </summary>
         public void DataReceived(byte[] byteArray)
         {
-            try {
-                Monitor.Enter(this);
+            lock (this)
+            {
                 if (bufferPointer >= BufferList.Count)
                 {
                     bufferPointer = 0;
                     BufferList.Clear();
                 }
                 BufferList.AddRange(byteArray);
-            }
-            finally
-            {
-                Monitor.Exit(this);
             }
         }
 
@@ -158,9 +154,9 @@ namespace TelemetryNet
         /// everything after the length bytes except the checksum, e.g. a 96-byte payload gives 96 +
         /// 16 + 1 - 4 = 109.
         /// </summary>
-        public byte[] ZigbeeifyBuffer(byte[] Buffer, int numbase, ushort length)
+        public byte[] ZigbeeifyBuffer(byte[] Buffer, int offset, ushort length)
         {
-            byte[] sendBuffer = new byte[129 + ZIGBEE_PACKET_OVERHEAD + 1];
+            byte[] sendBuffer = new byte[ZIGBEE_BUFFER_SIZE + ZIGBEE_PACKET_OVERHEAD + 1];
             int cp = 0;
 
             sendBuffer[cp++] = 0X7E;
@@ -192,8 +188,8 @@ namespace TelemetryNet
             // header after the length bytes and the data.
             for (int i = 0; i < length; i++)
             {
-                checkSum += Buffer[i + numbase];
-                sendBuffer[cp++] = Buffer[i + numbase];
+                checkSum += Buffer[i + offset];
+                sendBuffer[cp++] = Buffer[i + offset];
             }
             sendBuffer[cp++] = (byte)(0xFF - (ByteAccess.LoByte(checkSum)));
 
@@ -220,7 +216,7 @@ namespace TelemetryNet
         /// ACK, e.g. 200 bytes go as 96, 96, 8 with two waits; anything but an ACK ends the
         /// transfer with an IOException.
         /// </summary>
-        public void WriteBootLoaderPackets(byte[] buffer, UInt32 numbase, UInt32 count)
+        public void WriteBootLoaderPackets(byte[] buffer, UInt32 offset, UInt32 count)
         {
             for (UInt32 i = 0; i < count; i += 96)
             {
@@ -234,12 +230,12 @@ namespace TelemetryNet
                     }
                 }
                 if (length > 96) length = 96;
-                byte[] sendBuffer = ZigbeeifyBuffer(buffer, (int)(i + numbase), (ushort)length);
-                WriteBytes(sendBuffer, 0, (int)length + TelemetryNet.ZigbeeEncodedSerialInterface.ZIGBEE_PACKET_OVERHEAD + 1);
+                byte[] sendBuffer = ZigbeeifyBuffer(buffer, (int)(i + offset), (ushort)length);
+                WriteBytes(sendBuffer, 0, (int)length + ZIGBEE_PACKET_OVERHEAD + 1);
             }
         }
 
-        public void ReadBootLoaderPackets(byte[] buffer, UInt32 numbase, UInt32 count)
+        public void ReadBootLoaderPackets(byte[] buffer, UInt32 offset, UInt32 count)
         {
             for (UInt32 i = 0; i < count; i++)
             {
@@ -249,7 +245,7 @@ namespace TelemetryNet
                 {
                     SendAck();
                 }
-                buffer[numbase++] = ReadByte();
+                buffer[offset++] = ReadByte();
             }
         }
     }

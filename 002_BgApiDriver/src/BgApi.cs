@@ -289,50 +289,50 @@ namespace BgApiDriver
 
         private void DispatchEvent(byte[] p)
         {
-            const int P = 4;
+            const int PAYLOAD = 4;
             switch (p[2] << 8 | p[3])
             {
                 case 0x0300:
                     ble_evt_connection_status(new ble_msg_connection_status_evt_t
                     {
                         Data = p,
-                        connection = p[P],
-                        flags = p[P + 1],
-                        address = ReadAddress(p, P + 2),
-                        conn_interval = ReadUInt16(p, P + 9),
-                        timeout = ReadUInt16(p, P + 11),
-                        latency = ReadUInt16(p, P + 13)
+                        connection = p[PAYLOAD],
+                        flags = p[PAYLOAD + 1],
+                        address = ReadAddress(p, PAYLOAD + 2),
+                        conn_interval = ReadUInt16(p, PAYLOAD + 9),
+                        timeout = ReadUInt16(p, PAYLOAD + 11),
+                        latency = ReadUInt16(p, PAYLOAD + 13)
                     });
                     break;
                 case 0x0304:
-                    ble_evt_connection_disconnected(new ble_msg_connection_disconnected_evt_t { Data = p, connection = p[P] });
+                    ble_evt_connection_disconnected(new ble_msg_connection_disconnected_evt_t { Data = p, connection = p[PAYLOAD] });
                     break;
                 case 0x0600:
                     ble_evt_gap_scan_response(new ble_msg_gap_scan_response_evt_t
                     {
                         Data = p,
-                        rssi = (sbyte)p[P],
-                        packet_type = p[P + 1],
-                        sender = ReadAddress(p, P + 2),
-                        data = ReadArray(p, P + 10)
+                        rssi = (sbyte)p[PAYLOAD],
+                        packet_type = p[PAYLOAD + 1],
+                        sender = ReadAddress(p, PAYLOAD + 2),
+                        data = ReadArray(p, PAYLOAD + 10)
                     });
                     break;
                 case 0x0401:
                     ble_evt_attclient_procedure_completed(new ble_msg_attclient_procedure_completed_evt_t
                     {
                         Data = p,
-                        connection = p[P],
-                        result = ReadUInt16(p, P + 1),
-                        chrhandle = ReadUInt16(p, P + 3)
+                        connection = p[PAYLOAD],
+                        result = ReadUInt16(p, PAYLOAD + 1),
+                        chrhandle = ReadUInt16(p, PAYLOAD + 3)
                     });
                     break;
                 case 0x0405:
                     ble_evt_attclient_attribute_value(new ble_msg_attclient_attribute_value_evt_t
                     {
                         Data = p,
-                        connection = p[P],
-                        atthandle = ReadUInt16(p, P + 1),
-                        value = ReadArray(p, P + 4)
+                        connection = p[PAYLOAD],
+                        atthandle = ReadUInt16(p, PAYLOAD + 1),
+                        value = ReadArray(p, PAYLOAD + 4)
                     });
                     break;
             }

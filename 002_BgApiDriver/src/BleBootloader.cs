@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.IO;
-using System.IO.Ports;
 using System.Threading;
 using System.Diagnostics;
 using System.Collections.Generic;
@@ -38,8 +37,6 @@ namespace BgApiDriver
         // Functions
         public BleBootloader(SmartLoadBgApi bgApi, UInt64 address) : base(bgApi, address)
         {
-            this.bgApi = bgApi;
-
             // Attempt to load device file
             devices = new List<device>();
 
@@ -107,13 +104,13 @@ namespace BgApiDriver
             Debug.WriteLine("Received data in ReadDevice\r\n");
 
             // The ID is little-endian. For example, bytes 0x05, 0x42 give 0x4205.
-            DeviceId = (UInt16)((UInt16)(pData[1] << 8 & 0xff00) | pData[0] & 0xff);
+            DeviceId = (UInt16)((pData[1] << 8 & 0xff00) | pData[0] & 0xff);
 
             // The process ID is the top nibble of byte 5. For example, 0x31 gives 3.
-            ProcessID = (UInt16)((UInt16)(pData[5] >> 4) & 0xf);
+            ProcessID = (UInt16)((pData[5] >> 4) & 0xf);
             // Bytes 4 and 5 are read little-endian, so the revision's top nibble also holds the
             // process ID.
-            rev = (UInt16)((UInt16)(pData[5] << 8 & 0xff00) | pData[4] & 0xff);
+            rev = (UInt16)((pData[5] << 8 & 0xff00) | pData[4] & 0xff);
             // Both the ID and the process ID must match. Entries are searched in file order.
             device dev = devices.FirstOrDefault(d => d.Id == DeviceId && d.ProcessID == ProcessID);
             if(dev != null)
@@ -158,7 +155,7 @@ namespace BgApiDriver
         /// CheckAddressClash2 makes sure that the data being programmed 
         /// does not start at the beginning of the device memory map
         /// </summary>
-        Boolean CheckAddressClash2(UInt32 Address, Byte[] pData, int baseN, eFamily family)
+        Boolean CheckAddressClash2(UInt32 Address, Byte[] pData, int offset, eFamily family)
         {
             switch (family)
             {
@@ -170,7 +167,7 @@ namespace BgApiDriver
                 case eFamily.dsPIC33F:
                     // For these families, a non-blank word (not 0xFFFF) in 0x200..0xBFF is
                     // rejected. Blank filler in that range is allowed.
-                    if ((Address >= 0x200) && (Address < 0xC00) && (common.Hex4ToUInt16(pData, baseN) != 0xffff))
+                    if ((Address >= 0x200) && (Address < 0xC00) && (common.Hex4ToUInt16(pData, offset) != 0xffff))
                         return false;
                     break;
             }
@@ -181,7 +178,7 @@ namespace BgApiDriver
         /// CheckAddressClash3 makes sure that the data being programmed 
         /// does not start at the start of the Config Bits memory map
         /// </summary>
-        Boolean CheckAddressClash3(UInt32 Address, Byte[] pData, int baseN, eFamily Family, UInt32 ConfigPage, UInt32 ConfigWord)
+        Boolean CheckAddressClash3(UInt32 Address, Byte[] pData, int offset, eFamily Family, UInt32 ConfigPage, UInt32 ConfigWord)
         {
             switch (Family)
             {
@@ -192,7 +189,7 @@ namespace BgApiDriver
                     // from ConfigPage up to but excluding ConfigWord fails.
                     if (m_ConfigBitEnable == true)
                         return true;
-                    else if ((Address >= ConfigPage) && (Address < ConfigWord) && (common.Hex4ToUInt16(pData, baseN) != 0xffff))
+                    else if ((Address >= ConfigPage) && (Address < ConfigWord) && (common.Hex4ToUInt16(pData, offset) != 0xffff))
                         return false;
                     break;
             }
@@ -204,7 +201,6 @@ namespace BgApiDriver
         {
             Boolean rowSkip = false;
             UInt32 rowAddress = thisRow.GetRowAddress();
-            rowSkip = false;
 
             //As of V3 firmware, the first few pages will never be written, since
             //they contain the bootloader vectors and bootloader stuff
@@ -297,11 +293,11 @@ namespace BgApiDriver
             m_ConfigBitEnable = ConfigBitsEnabled;
 
             GetVersion();
-            deviceFamily = CurrentDevice.fname;
+            deviceFamily = CurrentDevice.family;
             UInt32 rowSize;
             // The row size counts 3-byte words, as the fill loop below shows. For example, 512
             // words take 1536 bytes.
-            if (CurrentDevice.fname == eFamily.PIC24FK)
+            if (CurrentDevice.family == eFamily.PIC24FK)
                 rowSize = 128;
             else if (CurrentDevice.SmallRAM == true)
                 rowSize = 256;
@@ -346,14 +342,14 @@ namespace BgApiDriver
                 // A failure to open the file is reported through AnnounceResult, not thrown.
                 hexFile = new StreamReader(path);
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 OnAnnounceResult(false, "Exception while opening file: " + e.Message);
                 return;
             }
 
             String hexline;
-            Byte highWord, recordType;
+            Byte byteCount, recordType;
             UInt32 address;
             int lineCount = 0;
             Int32 Upper16 = 0x00000000;
@@ -372,8 +368,7 @@ namespace BgApiDriver
                     // type follow as hex text.
                     int j=1;
 
-                    // highWord holds the record's byte count.
-                    highWord = common.Hex2Tobyte(byteArray, j);
+                    byteCount = common.Hex2Tobyte(byteArray, j);
 
                     j += 2;
                     address = common.Hex4ToUInt16(byteArray, j);
@@ -398,7 +393,7 @@ namespace BgApiDriver
                         }
 
                         // now get data bytes, but don't copy to pData yet
-                        for (int i = 0; i < (highWord * 2); i += 4, address++)
+                        for (int i = 0; i < (byteCount * 2); i += 4, address++)
                         {
                             Boolean foundrow = false;
                             // Rows are tried in order, and the first row whose range accepts the
@@ -406,12 +401,12 @@ namespace BgApiDriver
                             for (row_num = 0; row_num < 226; row_num++)
                             {
                                 // sanity check on address requested
-                                if (CheckAddressClash2(address, byteArray, (int)(j + i), deviceFamily) == false)
+                                if (CheckAddressClash2(address, byteArray, j + i, deviceFamily) == false)
                                 {
                                     hexFile.Close();
                                     throw new Exception("Program data in Hex file clashes with Bootloader program, aborting. Recompile Hex file with appropriate linker file.\r\n");
                                 }
-                                if (CheckAddressClash3(address, byteArray, (int)(j + i), deviceFamily, CurrentDevice.ConfigPage, CurrentDevice.ConfigWord) == false)
+                                if (CheckAddressClash3(address, byteArray, j + i, deviceFamily, CurrentDevice.ConfigPage, CurrentDevice.ConfigWord) == false)
                                 {
                                     Debug.WriteLine("Configuration bit programming not enabled, but data exists on last page of flash! Enable config bit programming or change hex file.\r\n");
                                     Debug.WriteLine("Program data is at location: ");
@@ -422,10 +417,10 @@ namespace BgApiDriver
                                 }
 
                                 // insert this data byte to row - check that is is correct address range
-                                if ((foundrow = pageBuffer[row_num].InsertData(address, byteArray, (int)(j + i))) == true)
+                                if ((foundrow = pageBuffer[row_num].InsertData(address, byteArray, j + i)) == true)
                                 {
                                     // if last row has the data, then we will input data into this row instead
-                                    inputBuffer[row_num].InsertData(address, byteArray, (int)(j + i));
+                                    inputBuffer[row_num].InsertData(address, byteArray, j + i);
                                     // move onto next piece of data to save time
                                         break;
                                 }
@@ -434,8 +429,7 @@ namespace BgApiDriver
                             // An address that no row covers ends the load.
                             if (foundrow == false)
                             {
-                                UInt32 a = address;
-                                Debug.WriteLine("Bad Hex file: 0x" + Convert.ToString((Int64)(a), 16) + " address out of range\r\n");
+                                Debug.WriteLine("Bad Hex file: 0x" + Convert.ToString(address, 16) + " address out of range\r\n");
                                 hexFile.Close();
                                 return;
                             }
@@ -464,7 +458,7 @@ namespace BgApiDriver
                     }
                 }
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 // This also catches the bootloader and config page clashes thrown above and any
                 // parse error from a malformed line.
@@ -502,7 +496,7 @@ namespace BgApiDriver
                     row_size = 32;
                 else
                 {
-                    if (CurrentDevice.fname == eFamily.PIC24FK)
+                    if (CurrentDevice.family == eFamily.PIC24FK)
                         row_size = 128;
                     else if (CurrentDevice.SmallRAM == true)
                         row_size = 256;
@@ -589,13 +583,13 @@ namespace BgApiDriver
                         {
                             pageBuffer[page].SendData();
                         }
-                        catch(System.Exception e)
+                        catch(Exception e)
                         {
                             if (numAttempts++ > 20)
                             {
-                                throw new System.Exception("Failed to write row - " + e.Message);
+                                throw new Exception("Failed to write row - " + e.Message);
                             }
-                            System.Threading.Thread.Sleep(500);
+                            Thread.Sleep(500);
                             continue;
                         }
                         break;
@@ -611,7 +605,7 @@ namespace BgApiDriver
             }
 
             Debug.WriteLine("Verifying \r\n");
-            bool mismatch = true;
+            bool match = true;
             UInt32 addr = 0;
 
             // Only program rows are read back. EEPROM and config rows are not verified.
@@ -631,13 +625,13 @@ namespace BgApiDriver
                         // device contents and inputBuffer holds the file.
                         rd = pageBuffer[page].ReadData();
                     }
-                    catch(System.Exception e)
+                    catch(Exception e)
                     {
                         if (numAttempts++ > 120)
                         {
-                            throw new System.Exception("Failed to write row - " + e.Message);
+                            throw new Exception("Failed to write row - " + e.Message);
                         }
-                        System.Threading.Thread.Sleep(500);
+                        Thread.Sleep(500);
                         continue;
                     }
                     break;
@@ -655,9 +649,9 @@ namespace BgApiDriver
                         int r = ((pageBuffer[page].GetRowByte(3 * j + 0) << 16) + (pageBuffer[page].GetRowByte(3 * j + 1) << 8) + pageBuffer[page].GetRowByte(3 * j + 2));
                         if (c != r)
                         {
-                            mismatch = false;
-                            throw new System.Exception("Verification failed @address: " + Convert.ToString((Int64)(addr), 16) + ", expected: " + Convert.ToString(c, 16) + "  , got: " + Convert.ToString(r, 16));
-                        };
+                            match = false;
+                            throw new Exception("Verification failed @address: " + Convert.ToString(addr, 16) + ", expected: " + Convert.ToString(c, 16) + "  , got: " + Convert.ToString(r, 16));
+                        }
                         // The address advances by 2 per instruction and is used only in the error
                         // message.
                         addr += 2;
@@ -665,18 +659,18 @@ namespace BgApiDriver
                 }
                 else
                 {
-                    throw new System.Exception("Problem reading program memory during verification.\r\n");
+                    throw new Exception("Problem reading program memory during verification.\r\n");
                 }
 
-                if (mismatch == false)
+                if (match == false)
                     break;
 
                 // Progress runs from 51 to 99 here. For example, page 43 gives 51 + 24 = 75.
                 OnAnnounceProgress(51 + ((page * 49) / 86), "Verifying");
             }
 
-            if (mismatch == false)
-                throw new System.Exception("Verification failed, programmed program memory does not match hex file contents!\r\n");
+            if (match == false)
+                throw new Exception("Verification failed, programmed program memory does not match hex file contents!\r\n");
 
             // Config rows are sent only after program memory has verified, and they are not read
             // back.
@@ -690,7 +684,7 @@ namespace BgApiDriver
             }
             pData[0] = 0x15;      // program finished      
             if (ComWrite(pData, 0, 1) == false)
-                throw new System.Exception("Failed write completion!");
+                throw new Exception("Failed write completion!");
 
             // 0x13, which resets while keeping config bits, is sent only when a nonzero version
             // was read and config programming is off.
@@ -721,54 +715,52 @@ namespace BgApiDriver
                 return;
 
             string devname = tokens[0];
-            int devID, devMemory;
+            int devID, configWord;
 
             // HexNumber rejects a 0x prefix. A parse failure throws out of loadDeviceFile and
             // therefore out of the constructor.
             devID = Int32.Parse(tokens[1], System.Globalization.NumberStyles.HexNumber);
             int processId = Int32.Parse(tokens[2], System.Globalization.NumberStyles.HexNumber);
             string ProcessorFamily = tokens[3];
-            devMemory = Int32.Parse(tokens[4], System.Globalization.NumberStyles.HexNumber);
+            configWord = Int32.Parse(tokens[4], System.Globalization.NumberStyles.HexNumber);
             int num = Int32.Parse(tokens[5], System.Globalization.NumberStyles.HexNumber);
-            Boolean flag;
+            Boolean smallRAM;
             if (num != 0)
-                flag = true;
+                smallRAM = true;
             else
-                flag = false;
+                smallRAM = false;
 
-            String fname;
-
-            eFamily newfname;
+            eFamily family;
             // Family names compare case-insensitively and must match exactly. An unknown family
             // drops the line without an error.
-            if (String.Compare(fname = ProcessorFamily, "dsPIC30F", true) == 0)
+            if (String.Compare(ProcessorFamily, "dsPIC30F", true) == 0)
             {
-                newfname = eFamily.dsPIC30F;
+                family = eFamily.dsPIC30F;
 
             }
-            else if (String.Compare(fname, "dsPIC33F", true) == 0)
+            else if (String.Compare(ProcessorFamily, "dsPIC33F", true) == 0)
             {
-                newfname = eFamily.dsPIC33F;
+                family = eFamily.dsPIC33F;
             }
-            else if (String.Compare(fname, "PIC24H", true) == 0)
+            else if (String.Compare(ProcessorFamily, "PIC24H", true) == 0)
             {
-                newfname = eFamily.PIC24H;
+                family = eFamily.PIC24H;
             }
-            else if (String.Compare(fname, "PIC24F", true) == 0)
+            else if (String.Compare(ProcessorFamily, "PIC24F", true) == 0)
             {
-                newfname = eFamily.PIC24F;
+                family = eFamily.PIC24F;
             }
-            else if (String.Compare(fname, "PIC24FK", true) == 0)
+            else if (String.Compare(ProcessorFamily, "PIC24FK", true) == 0)
             {
-                newfname = eFamily.PIC24FK;
+                family = eFamily.PIC24FK;
             }
-            else if (String.Compare(fname, "PIC24E", true) == 0)
+            else if (String.Compare(ProcessorFamily, "PIC24E", true) == 0)
             {
-                newfname = eFamily.PIC24E;
+                family = eFamily.PIC24E;
             }
-            else if (String.Compare(fname, "dsPIC33E", true) == 0)
+            else if (String.Compare(ProcessorFamily, "dsPIC33E", true) == 0)
             {
-                newfname = eFamily.dsPIC33E;
+                family = eFamily.dsPIC33E;
             }
             else
             {
@@ -776,12 +768,12 @@ namespace BgApiDriver
                 return;
             }
 
-            AddDevice(devname, devID, processId, newfname, devMemory, flag);
+            AddDevice(devname, devID, processId, family, configWord, smallRAM);
         }
 
-        void AddDevice(String a_name, int a_Id, int a_PID, eFamily a_fname, int a_num, Boolean a_flag)
+        void AddDevice(String a_name, int a_Id, int a_PID, eFamily a_family, int a_ConfigWord, Boolean a_SmallRAM)
         {
-            device newdevice = new device(a_name, a_Id, a_PID, a_fname, a_num, a_flag);
+            device newdevice = new device(a_name, a_Id, a_PID, a_family, a_ConfigWord, a_SmallRAM);
             devices.Add(newdevice);
         }
 
@@ -789,11 +781,11 @@ namespace BgApiDriver
         {
 
             //try to read device file and build up list of devices
-            string devname = System.Environment.CurrentDirectory + "\\" + "devices.txt";
+            string deviceFile = System.Environment.CurrentDirectory + "\\" + "devices.txt";
 
-            Debug.WriteLine("Loading Device File: " + devname);
+            Debug.WriteLine("Loading Device File: " + deviceFile);
 
-            StreamReader sr = new StreamReader(devname);
+            StreamReader sr = new StreamReader(deviceFile);
             try
             {
                 string devline;
@@ -829,13 +821,13 @@ namespace BgApiDriver
                 device dev = ReadDevice();
                 if (dev == null)
                 {
-                    throw new System.Exception("Unable to connect to device!");
+                    throw new Exception("Unable to connect to device!");
                 }
                 Debug.WriteLine(dev.name + ", Rev: " + Convert.ToString(dev.revision, 16));
                 
                 ProgramHexFile(hexFile, programConfig);
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 //notify of error
                 OnAnnounceResult(false, e.Message);

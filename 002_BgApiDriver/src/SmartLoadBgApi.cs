@@ -344,7 +344,7 @@ namespace BgApiDriver
                     m_WaitAttClientResponse.Reset();
                     ble_msg_attclient_attribute_write_rsp_t resp = ble_cmd_attclient_attribute_write(connection, (ushort)attHandle, data);
 
-                    return WaitForResult((BLE_SL_RESPONSE_CODE)(int)resp.result);
+                    return WaitForResult((BLE_SL_RESPONSE_CODE)resp.result);
                 }
                 else
                 {
@@ -391,12 +391,12 @@ namespace BgApiDriver
                     m_WaitAttClientResponse.Reset();
                     ble_msg_attclient_read_by_handle_rsp_t resp = ble_cmd_attclient_read_by_handle(connection, (ushort)attHandle);
 
-                    int transmissionResult = (int)WaitForResult((BLE_SL_RESPONSE_CODE)(int)resp.result);
+                    int transmissionResult = (int)WaitForResult((BLE_SL_RESPONSE_CODE)resp.result);
                     if (transmissionResult == 0)         //No Error
                     {
                         return AttributeReadResult;
                     }
-                    else if (transmissionResult == 0x0186)
+                    else if (transmissionResult == (int)ble_error.ble_err_not_connected)
                     {
                         errors += "Attempt " + (attempt+1).ToString() + " - No connection to transmitter.\r\n";
                         DropConnection(address);
@@ -438,7 +438,7 @@ namespace BgApiDriver
 
         public int EstablishConnectionIfNecessary(ulong address)
         {
-            SmartloadBleRemoteDevice remote = RemoteDevices.Find(new Predicate<SmartloadBleRemoteDevice>(d => d.Address == address));
+            SmartloadBleRemoteDevice remote = RemoteDevices.Find(d => d.Address == address);
 
             if (remote == null)
             {
@@ -479,7 +479,7 @@ namespace BgApiDriver
                             continue;
                         }
                     }
-                    else if (resp.result == 0x0181)
+                    else if (resp.result == (int)ble_error.ble_err_wrong_state)
                     {
                         remote.ConnectionWaitEvent.Reset();
                         ble_cmd_system_get_connections();
@@ -504,7 +504,7 @@ namespace BgApiDriver
                 OutstandingDeviceInfo = new BleDeviceInfo { DeviceAddress = address };
                 DeviceInfo.Add(address, OutstandingDeviceInfo);
 
-                int connection = RemoteDevices.Find(new Predicate<SmartloadBleRemoteDevice>(d => d.Address == address)).ConnectionHandle;
+                int connection = RemoteDevices.Find(d => d.Address == address).ConnectionHandle;
 
                 if (connection == -1)
                 {
@@ -517,7 +517,7 @@ namespace BgApiDriver
                                                                                            0xFFFF,
                                                                                            new byte[] { 0x03, 0x28 });
 
-                if (WaitForResult((BLE_SL_RESPONSE_CODE)(int)resp.result) != BLE_SL_RESPONSE_CODE.BLE_SL_RESPONSE_CODES_OK)
+                if (WaitForResult((BLE_SL_RESPONSE_CODE)resp.result) != BLE_SL_RESPONSE_CODE.BLE_SL_RESPONSE_CODES_OK)
                 {
                     return null;
                 }
@@ -607,7 +607,7 @@ namespace BgApiDriver
                     {
                         return;
                     }
-                    else if (resp.result == 0x0181)
+                    else if (resp.result == (int)ble_error.ble_err_wrong_state)
                     {
                         return;
                     }
@@ -702,11 +702,11 @@ namespace BgApiDriver
         /// </summary>
         public bool SendResetPeak(ulong address, bool resetOverload, bool confirmReceipt)
         {
-            BLE_SL_RESPONSE_CODE result = WriteToRemoteCharacteristic(address, TagHandle.WriteTag, new byte[] { 0x04 }, confirmReceipt);
+            BLE_SL_RESPONSE_CODE result = WriteToRemoteCharacteristic(address, TagHandle.WriteTag, new byte[] { (byte)BLE_SL_COMMANDS.BLE_SL_CMD_RESET_PEAK }, confirmReceipt);
 
             if (resetOverload && result == BLE_SL_RESPONSE_CODE.BLE_SL_RESPONSE_CODES_OK)
             {
-                result = WriteToRemoteCharacteristic(address, TagHandle.WriteTag, new byte[] { 0xFF, 0x04 }, confirmReceipt);
+                result = WriteToRemoteCharacteristic(address, TagHandle.WriteTag, new byte[] { (byte)BLE_SL_COMMANDS.BLE_SL_CMD_INTERNAL, (byte)BLE_SL_INT_COMMANDS.BLE_SL_INT_CMD_RESET_OVERLOAD }, confirmReceipt);
             }
             DropConnection(address);
             return result == BLE_SL_RESPONSE_CODE.BLE_SL_RESPONSE_CODES_OK;
@@ -742,7 +742,7 @@ namespace BgApiDriver
             byte[] command = new byte[jobName.Length + 2];
             command[0] = (byte)BLE_SL_COMMANDS.BLE_SL_CMD_START_STOP_LOGGING;
             command[1] = (byte)(startLogging ? 1 : 0);
-            System.Text.Encoding.ASCII.GetBytes(jobName).CopyTo(command, 2);
+            Encoding.ASCII.GetBytes(jobName).CopyTo(command, 2);
 
             BLE_SL_RESPONSE_CODE result = WriteToRemoteCharacteristic(address, TagHandle.WriteTag, command, confirmReceipt);
             DropConnection(address);
@@ -776,7 +776,7 @@ namespace BgApiDriver
         /// </summary>
         public int GetRawValue(ulong address)
         {
-            BLE_SL_RESPONSE_CODE result = WriteToRemoteCharacteristic(address, TagHandle.WriteTag, new byte[] { 0x08 }, false);
+            BLE_SL_RESPONSE_CODE result = WriteToRemoteCharacteristic(address, TagHandle.WriteTag, new byte[] { (byte)BLE_SL_COMMANDS.BLE_SL_CMD_GET_RAW_VALUE }, false);
             byte[] responseBytes = ReadFromRemoteCharacteristic(address, TagHandle.ReadTag);
             DropConnection(address);
             return Int32FromByteArray(responseBytes, 0);
@@ -787,7 +787,7 @@ namespace BgApiDriver
         /// </summary>
         public VersionInfo GetTransmitterVersionInfo(ulong address)
         {
-            BLE_SL_RESPONSE_CODE result = WriteToRemoteCharacteristic(address, TagHandle.WriteTag, new byte[] { 0x0F }, true);
+            BLE_SL_RESPONSE_CODE result = WriteToRemoteCharacteristic(address, TagHandle.WriteTag, new byte[] { (byte)BLE_SL_COMMANDS.BLE_SL_CMD_GET_VERSION }, true);
 
             if (result != BLE_SL_RESPONSE_CODE.BLE_SL_RESPONSE_CODES_OK)
             {
@@ -831,8 +831,8 @@ namespace BgApiDriver
 
                     while (attempts < 5)
                     {
-                        BLE_SL_RESPONSE_CODE setCalPointRsponse = WriteToRemoteCharacteristic(address, TagHandle.WriteTag, getPointCommand, false);
-                        if (setCalPointRsponse == BLE_SL_RESPONSE_CODE.BLE_SL_RESPONSE_CODES_OK)
+                        BLE_SL_RESPONSE_CODE getCalPointResponse = WriteToRemoteCharacteristic(address, TagHandle.WriteTag, getPointCommand, false);
+                        if (getCalPointResponse == BLE_SL_RESPONSE_CODE.BLE_SL_RESPONSE_CODES_OK)
                         {
                             break;
                         }
@@ -889,8 +889,8 @@ namespace BgApiDriver
 
                     while (attempts < 5)
                     {
-                        BLE_SL_RESPONSE_CODE command2Response = WriteToRemoteCharacteristic(address, TagHandle.WriteTag, sendPointCommand, false);
-                        if (command2Response == BLE_SL_RESPONSE_CODE.BLE_SL_RESPONSE_CODES_OK)
+                        BLE_SL_RESPONSE_CODE setCalPointResponse = WriteToRemoteCharacteristic(address, TagHandle.WriteTag, sendPointCommand, false);
+                        if (setCalPointResponse == BLE_SL_RESPONSE_CODE.BLE_SL_RESPONSE_CODES_OK)
                         {
                             break;
                         }
@@ -983,7 +983,7 @@ namespace BgApiDriver
                 {
                     byte[] fileList = ReadFromRemoteCharacteristic(Address, TagHandle.ReadTag);
 
-                    if (fileList.Length == 0 || fileList[0] == (byte)0x00)
+                    if (fileList.Length == 0 || fileList[0] == 0x00)
                     {
                         OnAnnounceProgress(-1, "Complete!");
                         break;
@@ -1037,7 +1037,7 @@ namespace BgApiDriver
             FileWorker = new BackgroundWorker();
             FileWorker.WorkerSupportsCancellation = true;
             FileWorker.DoWork += new DoWorkEventHandler(fileListGetter_DoWork);
-            FileWorker.RunWorkerAsync((object)Address);
+            FileWorker.RunWorkerAsync(Address);
             return true;
         }
 
@@ -1054,7 +1054,7 @@ namespace BgApiDriver
             FileWorker.RunWorkerAsync(commandParams);
         }
 
-        private byte[] makeCommand_StartDowload(string fileName, uint offset = 0)
+        private byte[] makeCommand_StartDownload(string fileName, uint offset = 0)
         {
             byte[] array = new byte[5 + fileName.Length + 1];
 
@@ -1066,7 +1066,7 @@ namespace BgApiDriver
                 offset >>= 8;
             }
 
-            System.Text.Encoding.ASCII.GetBytes(fileName).ToArray().CopyTo(array, 5);
+            Encoding.ASCII.GetBytes(fileName).CopyTo(array, 5);
 
             return array;
         }
@@ -1098,7 +1098,7 @@ namespace BgApiDriver
         private bool StartFileDownload(ulong address, string fileName, out int fileLength, uint offset = 0)
         {
 
-            byte[] command = makeCommand_StartDowload(fileName, offset);
+            byte[] command = makeCommand_StartDownload(fileName, offset);
 
             try
             {
@@ -1268,7 +1268,7 @@ namespace BgApiDriver
         {
             byte[] command = new byte[] { (byte)BLE_SL_COMMANDS.BLE_SL_CMD_DELETE_FILE };
 
-            command = command.Concat(System.Text.Encoding.ASCII.GetBytes(fileName + "\0")).ToArray();
+            command = command.Concat(Encoding.ASCII.GetBytes(fileName + "\0")).ToArray();
 
             try
             {
@@ -1287,7 +1287,7 @@ namespace BgApiDriver
 
         public bool RebootToBootLoader(ulong address)
         {
-            BLE_SL_RESPONSE_CODE result = WriteToRemoteCharacteristic(address, TagHandle.WriteTag, new byte[] { 0xFF, 0x03 }, false);
+            BLE_SL_RESPONSE_CODE result = WriteToRemoteCharacteristic(address, TagHandle.WriteTag, new byte[] { (byte)BLE_SL_COMMANDS.BLE_SL_CMD_INTERNAL, (byte)BLE_SL_INT_COMMANDS.BLE_SL_INT_CMD_REBOOT_TO_BOOTLOADER }, false);
 
             return result == BLE_SL_RESPONSE_CODE.BLE_SL_RESPONSE_CODES_OK;
         }
@@ -1387,10 +1387,10 @@ namespace BgApiDriver
         /// </summary>
         private int Int32FromByteArray(byte[] array, int offset)
         {
-            return ((int)(array[offset] << 24) | 
-                            (int)(array[offset + 1] << 16) | 
-                            (int)(array[offset + 2] << 8) | 
-                            (int)(array[offset + 3] << 0));
+            return ((array[offset] << 24) | 
+                            (array[offset + 1] << 16) | 
+                            (array[offset + 2] << 8) | 
+                            (array[offset + 3] << 0));
         }
 
         /// <summary>
@@ -1416,7 +1416,7 @@ namespace BgApiDriver
         public long ToUnixTime(DateTime time)
         {
             var epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            return (long)((uint)(time - epoch).TotalSeconds);
+            return (uint)(time - epoch).TotalSeconds;
         }
         #endregion
     }

@@ -167,7 +167,7 @@ namespace BgApiDriver
                 case eFamily.dsPIC33F:
                     // For these families, a non-blank word (not 0xFFFF) in 0x200..0xBFF is
                     // rejected. Blank filler in that range is allowed.
-                    if ((Address >= 0x200) && (Address < 0xC00) && (common.Hex4ToUInt16(pData, offset) != 0xffff))
+                    if ((Address >= 0x200) && (Address < PROGRAM_START) && (common.Hex4ToUInt16(pData, offset) != 0xffff))
                         return false;
                     break;
             }
@@ -204,7 +204,7 @@ namespace BgApiDriver
 
             //As of V3 firmware, the first few pages will never be written, since
             //they contain the bootloader vectors and bootloader stuff
-            if ((m_FirmwareVersion >= 3) && (rowAddress < 0xC00))
+            if ((m_FirmwareVersion >= 3) && (rowAddress < PROGRAM_START))
             {
                 return true;
             }
@@ -302,7 +302,7 @@ namespace BgApiDriver
             else if (CurrentDevice.SmallRAM == true)
                 rowSize = 256;
             else
-                rowSize = 512;
+                rowSize = PM33F_ROW_SIZE_LARGE;
 
             // initalise all mem buffer
             for (int i = 0; i < 86; i++)

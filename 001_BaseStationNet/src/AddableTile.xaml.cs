@@ -34,7 +34,7 @@ namespace BaseStationNet {
             ContactLostTimer.Stop();
             // The tile is removed only if the console is still on the device's channel; otherwise
             // the timer just stops and the tile stays.
-            if (global::BaseStationNet.Properties.Settings.Default.Channel == DeviceChannel)
+            if (Properties.Settings.Default.Channel == DeviceChannel)
             	BaseStation.Instance.RemoveAddableTile(this);
     	}
 
@@ -53,7 +53,7 @@ namespace BaseStationNet {
                 data = value;
                 // A report without a name keeps the previous name.
                 if (data.Name != null) DeviceName = data.Name;
-                DeviceChannel = global::BaseStationNet.Properties.Settings.Default.Channel;
+                DeviceChannel = Properties.Settings.Default.Channel;
                 UpdateTitle();
                 // Drag always passes SenderAddress, even when the title shows
                 // OriginalSenderAddress.
@@ -68,7 +68,7 @@ namespace BaseStationNet {
                     Title = "Wall Mounted Display";
                     break;
                 case TelemetryLink.DeviceType.Handheld:
-                    Title = global::BaseStationNet.Properties.Resources.Handheld;
+                    Title = Properties.Resources.Handheld;
                     break;
                 case TelemetryLink.DeviceType.WADU:
                     Title = "WADU";

@@ -122,18 +122,18 @@ namespace BaseStationNet
                         case BinFileSections.ReadingData:
                             byte numReadings = reader.ReadByte();
 
-                            uint minutesSinceLaunch = ReadU32(reader);
+                            uint hundredthsSinceLaunch = ReadU32(reader);
 
                             // The stored count is in hundredths of a second, so each unit adds 10
                             // ms; a value of 360000 places the first reading one hour after
                             // LogDate.
-                            DateTime date10thsOfSeconds = LogDate.AddMilliseconds(minutesSinceLaunch * 10d);
+                            DateTime readingTime = LogDate.AddMilliseconds(hundredthsSinceLaunch * 10d);
 
                             for (int index = 0; index < numReadings; index++)
                             {
                                 // The V1 format has one value per reading, so it is written three
                                 // times to match the column layout of the other formats.
-                                writer.Write(date10thsOfSeconds.ToString("dd/MM/yyyy HH:mm:ss.f"));
+                                writer.Write(readingTime.ToString("dd/MM/yyyy HH:mm:ss.f"));
 
                                 string value = ScaleValue(ReadU16(reader)).ToString("0.0");
 
@@ -144,7 +144,7 @@ namespace BaseStationNet
                                 writer.Write(",");
                                 writer.WriteLine(value);
 
-                                date10thsOfSeconds = date10thsOfSeconds.AddMilliseconds(ReadingFrequency);
+                                readingTime = readingTime.AddMilliseconds(ReadingFrequency);
                             }
                             break;
                     }

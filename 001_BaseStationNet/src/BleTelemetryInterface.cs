@@ -51,7 +51,7 @@ namespace BaseStationNet
                 bgApi.DataReceived +=
                     new EventHandler<CellDataReceivedEventArgs>(bgApi_DataReceived);
 
-                bgApi.ScanResultReceived += new EventHandler<BgApiDriver.ScanResultReceivedEventArgs>(bgApi_ScanResultReceived);
+                bgApi.ScanResultReceived += new EventHandler<ScanResultReceivedEventArgs>(bgApi_ScanResultReceived);
                 bgApi.AnnounceProgress += new EventHandler<SmartLoadBgApi.AnnounceProgressEventArgs>(bgApi_AnnounceProgressReceived);
 
                 bgApi.FileListDownloadComplete +=
@@ -65,7 +65,7 @@ namespace BaseStationNet
                 bgApi.Open();
 
 
-                BgApiDriver.BgApi.ble_msg_system_address_get_rsp_t response = bgApi.ble_cmd_system_address_get();
+                BgApi.ble_msg_system_address_get_rsp_t response = bgApi.ble_cmd_system_address_get();
                 // The dongle's own address becomes the serial number used by GetSerialNumber.
                 SerialNumber = response.address.ToString();
 
@@ -203,7 +203,7 @@ namespace BaseStationNet
                 e.MaxValue, //double maxValue,
                 (e.Flags & BLE_FLAGS_IS_TARED) != 0, //bool tared,
                 // diagnostic flags...
-                (byte)0,
+                0,
                 false, //temperature,
                 false, //command acknowledge,
                 DateTime.UtcNow
@@ -370,7 +370,7 @@ namespace BaseStationNet
             return bgApi.SendStartStopLogging(Address, startLogging, confirmReceipt, jobName);
         }
 
-        internal override bool GetFileListing(uint i, uint j, UInt64 Address, bool confirmReceipt, iDeviceView requestingDeviceDetails)
+        internal override bool GetFileListing(uint firstPart, uint numParts, UInt64 Address, bool confirmReceipt, iDeviceView requestingDeviceDetails)
         {
             // Stored for the list-complete handler, which reports to this device.
             DownloadingDevice = requestingDeviceDetails;
@@ -379,7 +379,7 @@ namespace BaseStationNet
             // arrives.
             CallbackHost.ShowFileDownloadDialog(true, null, requestingDeviceDetails);
 
-            return bgApi.GetFileListing(i, j, Address, confirmReceipt);
+            return bgApi.GetFileListing(firstPart, numParts, Address, confirmReceipt);
         }
 
         public override void StartDownloadingFile(string FileName, string saveFileName, bool openAfterDownload, iDeviceView device)
@@ -469,9 +469,9 @@ namespace BaseStationNet
 
         }
 
-        internal override bool SendU16ConfigValue(ulong Address, ushort p, ushort p_2, bool confirmReceipt, uint originalSenderAddress)
+        internal override bool SendU16ConfigValue(ulong Address, ushort config, ushort value, bool confirmReceipt, uint originalSenderAddress)
         {
-            return base.SendU16ConfigValue(Address, p, p_2, confirmReceipt, originalSenderAddress);
+            return base.SendU16ConfigValue(Address, config, value, confirmReceipt, originalSenderAddress);
         }
 
         internal override bool AskForConfigValue(ulong address, ushort config, bool confirmReceipt, uint originalSenderAddress)
@@ -486,10 +486,10 @@ namespace BaseStationNet
                 byte[] data;
                 if (isInternal)
                 {
-                    // Internal settings go through SL_CMD_INTERNAL with 2 ahead of the setting
-                    // byte; plain settings send only the setting byte.
+                    // Internal settings go through SL_CMD_INTERNAL with its get-setting command
+                    // ahead of the setting byte; plain settings send only the setting byte.
                     success = bgApi.SendDeviceGetCommand(address, SmartLoadBgApi.BLE_SL_COMMANDS.BLE_SL_CMD_INTERNAL,
-                        out data, new byte[] { 2, bleConfig });
+                        out data, new byte[] { (byte)SmartLoadBgApi.BLE_SL_INT_COMMANDS.BLE_SL_INT_CMD_GET_SETTING, bleConfig });
                 }
                 else
                 {

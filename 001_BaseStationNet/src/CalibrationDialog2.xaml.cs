@@ -7,7 +7,7 @@ using BgApiDriver;
 
 namespace BaseStationNet
 {
-    public partial class CalibrationDialog2 : System.Windows.Controls.UserControl
+    public partial class CalibrationDialog2 : UserControl
     {
         const string TdxBackupFolder = @"S:\Production\Calibration\TDX\Smartload Calibration Backups";
         const int NUM_CALIBRATION_POINTS = 10;
@@ -208,7 +208,7 @@ namespace BaseStationNet
                 // filenames; the user may override a mismatch.
                 if ((address & 0xFFFFFFFF) != (DeviceDetails.Address & 0xFFFFFFFF))
                 {
-                    if (System.Windows.MessageBox.Show("Calibration file was from the cell with device ID " + (address & 0xFFFFFFFF).ToString("X8") + ", are you sure you want to load it onto the cell with device ID " + (DeviceDetails.Address & 0xFFFFFFFF).ToString("X8") + "?", "Look out!", System.Windows.MessageBoxButton.OKCancel, System.Windows.MessageBoxImage.Exclamation) != System.Windows.MessageBoxResult.OK)
+                    if (MessageBox.Show("Calibration file was from the cell with device ID " + (address & 0xFFFFFFFF).ToString("X8") + ", are you sure you want to load it onto the cell with device ID " + (DeviceDetails.Address & 0xFFFFFFFF).ToString("X8") + "?", "Look out!", MessageBoxButton.OKCancel, MessageBoxImage.Exclamation) != MessageBoxResult.OK)
                     {
                         return;
                     }
@@ -288,9 +288,7 @@ namespace BaseStationNet
             {
                 calibration.CalibrationCertificateNumber = CertificateNumberTextbox.Text;
             }
-            var result = BaseStation.TelemetryInterface.SendCalibrationData(DeviceDetails.Address, calibration, DeviceDetails.OriginalSenderAddress);
-
-            return result;
+            return BaseStation.TelemetryInterface.SendCalibrationData(DeviceDetails.Address, calibration, DeviceDetails.OriginalSenderAddress);
         }
 
         private BgApiDriver.CalibrationData.CalibrationPoint[] GetCalibrationPointArray()
@@ -299,7 +297,7 @@ namespace BaseStationNet
 
             // Scale factor applied to kilograms before sending: 1000 when the device transmits
             // thousandths, so 2.5 kg is sent as 2500.
-            var transmitsInThousandths = DeviceDetails.TransmitsInThousandths ? 1000d : 1d;
+            var scale = DeviceDetails.TransmitsInThousandths ? 1000d : 1d;
 
             for (var i = 0; i < NUM_CALIBRATION_POINTS; i++)
             {
@@ -310,7 +308,7 @@ namespace BaseStationNet
                                                    ? calibrationLine.RawValue
                                                    : 0,
                                     EngineeringValue = calibrationLine.UsePointCheckBox.IsChecked == true
-                                                           ? DisplayUnit.ValueInKg(calibrationLine.EngValue) * transmitsInThousandths
+                                                           ? DisplayUnit.ValueInKg(calibrationLine.EngValue) * scale
                                                            : 0
                                 };
             }

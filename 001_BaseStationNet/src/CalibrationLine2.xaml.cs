@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Xml.Linq;
-using BaseStationNet;
 
 namespace BaseStationNet
 {
@@ -100,7 +99,7 @@ namespace BaseStationNet
         /// </summary>
         internal Double ConvertRawValuetoMVVValue(int rawValue)
         {
-            return ((double)(rawValue - RawPointsAtZeroMilliVoltsPerVolt) / (double)this.RawPointsPerMilliVoltsPerVolt);
+            return ((double)(rawValue - RawPointsAtZeroMilliVoltsPerVolt) / this.RawPointsPerMilliVoltsPerVolt);
         }
 
         internal int ConvertMVVValueToRawValue(Double value)
@@ -143,8 +142,8 @@ namespace BaseStationNet
             if (ReadingFetcher == null)
             {
 
-                ReadingFetcher = new System.ComponentModel.BackgroundWorker();
-                ReadingFetcher.DoWork += new System.ComponentModel.DoWorkEventHandler(ReadingFetcher_DoWork);
+                ReadingFetcher = new BackgroundWorker();
+                ReadingFetcher.DoWork += new DoWorkEventHandler(ReadingFetcher_DoWork);
                 ReadingFetcher.RunWorkerAsync();
             }
         }
@@ -165,7 +164,7 @@ namespace BaseStationNet
             }
             catch (Exception ex)
             {
-                BaseStationNet.BaseStation.ShowMessageBox(Properties.Resources.AnErrorOccurredFetchingTheRawValue + ex.Message, "SmartLoad", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None);
+                BaseStation.ShowMessageBox(Properties.Resources.AnErrorOccurredFetchingTheRawValue + ex.Message, "SmartLoad", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None);
             }
             finally
             {
@@ -185,12 +184,11 @@ namespace BaseStationNet
         {
 
             // mV/V is written with five decimals, the same precision the text box shows.
-            XElement calibrationPoint = new XElement("CalibrationPoint",
+            return new XElement("CalibrationPoint",
                 new XAttribute("RawValue", RawValue),
                 new XAttribute("EngValue", EngValue),
                 new XAttribute("MvvValue", MVVValue.ToString("0.00000", System.Globalization.CultureInfo.InvariantCulture))
                 );
-            return calibrationPoint;
             
         }
 

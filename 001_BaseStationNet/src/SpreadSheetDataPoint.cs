@@ -27,7 +27,7 @@ namespace BaseStationNet
 		/// subtractors while it is above half of one, so large unsigned readings fold into a
 		/// signed range.
 		/// </summary>
-		static long subtractor = 71582788;
+		static long SmallSubtractor = 71582788;
 		static long MidSubtractor = 4294967296;
         static ulong BigSubtractor = 9223372036854775807;
         public DateTime TimeStamp
@@ -90,8 +90,8 @@ namespace BaseStationNet
 					DoubleVal = (DoubleVal - BigSubtractor) % BigSubtractor;
 				while (DoubleVal > MidSubtractor / 2)
 					DoubleVal = (DoubleVal - MidSubtractor) % MidSubtractor;
-				while (DoubleVal > subtractor / 2)
-					DoubleVal = (DoubleVal - subtractor) % subtractor;
+				while (DoubleVal > SmallSubtractor / 2)
+					DoubleVal = (DoubleVal - SmallSubtractor) % SmallSubtractor;
 				// In rlm mode min and max keep raw units while the average is still scaled by
 				// unitMultiplier.
 				MinValue = DoubleVal * (rlmMode ?  1d : unitMultiplier);
@@ -102,8 +102,8 @@ namespace BaseStationNet
 					DoubleVal = (DoubleVal - BigSubtractor) % BigSubtractor;
 				while (DoubleVal > MidSubtractor / 2)
 					DoubleVal = (DoubleVal - MidSubtractor) % MidSubtractor;
-				while (DoubleVal > subtractor / 2)
-					DoubleVal = (DoubleVal - subtractor) % subtractor;
+				while (DoubleVal > SmallSubtractor / 2)
+					DoubleVal = (DoubleVal - SmallSubtractor) % SmallSubtractor;
 
 				MaxValue = DoubleVal * (rlmMode ? 1d : unitMultiplier); 
 			}
@@ -115,8 +115,8 @@ namespace BaseStationNet
 					TryVal = (TryVal - BigSubtractor) % BigSubtractor;
 				while (TryVal > MidSubtractor/2)
 					TryVal = (TryVal - MidSubtractor) % MidSubtractor;
-				while (TryVal > subtractor/2)
-					TryVal = (TryVal - subtractor) % subtractor;
+				while (TryVal > SmallSubtractor/2)
+					TryVal = (TryVal - SmallSubtractor) % SmallSubtractor;
 				AverageValue = (double)TryVal * unitMultiplier;
 			}
 			else
@@ -146,8 +146,8 @@ namespace BaseStationNet
 					TryVal = (TryVal - BigSubtractor) % BigSubtractor;
 				while (TryVal > MidSubtractor/2)
 					TryVal = (TryVal - MidSubtractor) % MidSubtractor;
-				while (TryVal > subtractor/2)
-					TryVal = (TryVal - subtractor) % subtractor;
+				while (TryVal > SmallSubtractor/2)
+					TryVal = (TryVal - SmallSubtractor) % SmallSubtractor;
 				AverageValue = (double)TryVal * unitMultiplier;
 
                 // Min and max here are running extremes over all records so far, not values from
@@ -172,8 +172,8 @@ namespace BaseStationNet
 					DoubleVal = (DoubleVal - BigSubtractor) % BigSubtractor;
 				while (DoubleVal > MidSubtractor / 2)
 					DoubleVal = (DoubleVal - MidSubtractor) % MidSubtractor;
-				while (DoubleVal > subtractor / 2)
-					DoubleVal = (DoubleVal - subtractor) % subtractor;
+				while (DoubleVal > SmallSubtractor / 2)
+					DoubleVal = (DoubleVal - SmallSubtractor) % SmallSubtractor;
 				// Roll, yaw and pitch go through the same folding but are never scaled by
 				// unitMultiplier.
 				RollValue = DoubleVal;
@@ -184,8 +184,8 @@ namespace BaseStationNet
 					DoubleVal = (DoubleVal - BigSubtractor) % BigSubtractor;
 				while (DoubleVal > MidSubtractor / 2)
 					DoubleVal = (DoubleVal - MidSubtractor) % MidSubtractor;
-				while (DoubleVal > subtractor / 2)
-					DoubleVal = (DoubleVal - subtractor) % subtractor;
+				while (DoubleVal > SmallSubtractor / 2)
+					DoubleVal = (DoubleVal - SmallSubtractor) % SmallSubtractor;
 
 				YawValue = DoubleVal;
 			}
@@ -195,8 +195,8 @@ namespace BaseStationNet
 					DoubleVal = (DoubleVal - BigSubtractor) % BigSubtractor;
 				while (DoubleVal > MidSubtractor / 2)
 					DoubleVal = (DoubleVal - MidSubtractor) % MidSubtractor;
-				while (DoubleVal > subtractor / 2)
-					DoubleVal = (DoubleVal - subtractor) % subtractor;
+				while (DoubleVal > SmallSubtractor / 2)
+					DoubleVal = (DoubleVal - SmallSubtractor) % SmallSubtractor;
 
 				PitchValue = DoubleVal;
 			}

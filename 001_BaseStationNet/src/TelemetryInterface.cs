@@ -185,7 +185,7 @@ namespace BaseStationNet
 			throw new NotImplementedException();
 		}
 
-		internal virtual bool SendCalibrationInfo(ulong Address, string p, bool confirmReceipt, uint originalSenderAddress)
+		internal virtual bool SendCalibrationInfo(ulong Address, string calibrationInfo, bool confirmReceipt, uint originalSenderAddress)
 		{
 			throw new NotImplementedException();
 		}
@@ -194,12 +194,12 @@ namespace BaseStationNet
 		/// The file methods take an iDeviceView in place of originalSenderAddress, unlike the other
 		/// commands.
 		/// </summary>
-		internal virtual bool GetFileListing(UInt32 i, UInt32 j, UInt64 Address, bool confirmReceipt, iDeviceView requestingDeviceDetails)
+		internal virtual bool GetFileListing(UInt32 firstPart, UInt32 numParts, UInt64 Address, bool confirmReceipt, iDeviceView requestingDeviceDetails)
 		{
 			throw new NotImplementedException();
 		}
 
-		internal virtual bool GetFile(string DownloadingFileName, UInt32 i, UInt32 j, UInt64 Address, bool confirmReceipt, iDeviceView requestingDeviceDetails)
+		internal virtual bool GetFile(string DownloadingFileName, UInt32 firstPart, UInt32 numParts, UInt64 Address, bool confirmReceipt, iDeviceView requestingDeviceDetails)
 		{
 			throw new NotImplementedException();
 		}
@@ -224,12 +224,12 @@ namespace BaseStationNet
 			throw new NotImplementedException();
 		}
 
-		internal virtual bool SendU8ConfigValue(UInt64 Address, Byte p, byte gain, bool confirmReceipt, uint originalSenderAddress)
+		internal virtual bool SendU8ConfigValue(UInt64 Address, Byte config, byte gain, bool confirmReceipt, uint originalSenderAddress)
 		{
 			throw new NotImplementedException();
 		}
 
-		internal virtual bool SendU16ConfigValue(UInt64 Address, UInt16 p, UInt16 p_2, bool confirmReceipt, uint originalSenderAddress)
+		internal virtual bool SendU16ConfigValue(UInt64 Address, UInt16 config, UInt16 value, bool confirmReceipt, uint originalSenderAddress)
 		{
 			throw new NotImplementedException();
 		}
@@ -249,7 +249,7 @@ namespace BaseStationNet
 			throw new NotImplementedException();
 		}
 
-		internal virtual bool Sends32ConfigValue(UInt64 Address, UInt16 p, int overloadLimitInKg, bool confirmReceipt, uint originalSenderAddress)
+		internal virtual bool Sends32ConfigValue(UInt64 Address, UInt16 config, int overloadLimitInKg, bool confirmReceipt, uint originalSenderAddress)
 		{
 			throw new NotImplementedException();
 		}
@@ -301,17 +301,17 @@ namespace BaseStationNet
 			throw new NotImplementedException();
 		}
 
-		internal virtual bool SendSetNetworkName(ulong p, string p_2, bool confirmReceipt, uint originalSenderAddress)
+		internal virtual bool SendSetNetworkName(ulong address, string networkName, bool confirmReceipt, uint originalSenderAddress)
 		{
 			throw new NotImplementedException();
 		}
 
-		internal virtual bool SendResetPeak(ulong p, bool resetOverload, bool confirmReceipt, uint originalSenderAddress)
+		internal virtual bool SendResetPeak(ulong address, bool resetOverload, bool confirmReceipt, uint originalSenderAddress)
 		{
 			throw new NotImplementedException();
 		}
 
-		internal virtual void AddConnectedAddress(ulong p)
+		internal virtual void AddConnectedAddress(ulong address)
 		{
 			throw new NotImplementedException();
 		}

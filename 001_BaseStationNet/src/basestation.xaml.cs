@@ -23,10 +23,10 @@ using TelemetryNet;
 
 namespace BaseStationNet
 {
-	public partial class BaseStation : System.Windows.Window, iTelemetryCallbackInterface
+	public partial class BaseStation : Window, iTelemetryCallbackInterface
 	{
-		private readonly BaseStationNet.CentralisedLogger.CentralisedLogManager centralisedLogManager;
-		private readonly BaseStationNet.LoadAlarms.LoadAlarmsManager loadAlarmsManager;
+		private readonly CentralisedLogger.CentralisedLogManager centralisedLogManager;
+		private readonly LoadAlarmsManager loadAlarmsManager;
 		private TelemetryInterface telemetryInterface = null;
 		private DispatcherTimer StabilityTestTimer;
 		private List<DeviceDetailsControl> StabilityTestTransmitters;
@@ -35,7 +35,7 @@ namespace BaseStationNet
 
 		public TelemetryInterface TelemetryInterface => telemetryInterface;
 		public ObservableCollection<DeviceDetailsControl> Cells = new ObservableCollection<DeviceDetailsControl>();
-		private ConcurrentDictionary<ulong, ReportInReceivedEventArgs> RecentReports = new ConcurrentDictionary<ulong, TelemetryNet.ReportInReceivedEventArgs>();
+		private ConcurrentDictionary<ulong, ReportInReceivedEventArgs> RecentReports = new ConcurrentDictionary<ulong, ReportInReceivedEventArgs>();
 
 		public bool ShowingHint2 = false;
 
@@ -57,10 +57,10 @@ namespace BaseStationNet
 			System.Drawing.Icon appIcon = Properties.Resources.ApplicationIcon;
 			Bitmap bitmap = appIcon.ToBitmap();
 			IntPtr hBitmap = bitmap.GetHbitmap();
-			Icon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+			Icon = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
 			DeleteObject(hBitmap);
 			bitmap.Dispose();
-			image1.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/BaseStationNet;component/Images/" + Properties.Resources.LogoFilename));
+			image1.Source = new BitmapImage(new Uri("pack://application:,,,/BaseStationNet;component/Images/" + Properties.Resources.LogoFilename));
 
 			Instance = this;
 			OptionsDialog.Visibility = Visibility.Collapsed;
@@ -70,7 +70,6 @@ namespace BaseStationNet
 			DataObject.AddPastingHandler(EnterKeyTextbox, this.OnPaste);
 
 			Version exeVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-			exeVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 
 			this.Title = Properties.Resources.GarrivexSmartLoadBaseStation + " v" + exeVersion.Major.ToString() + "." + exeVersion.Minor.ToString("00") + "." + exeVersion.Build.ToString();
 
@@ -81,7 +80,7 @@ namespace BaseStationNet
 			// The log manager must exist before ApplyRights, which calls
 			// SetCentralisedLoggingState on it.
 			centralisedLogManager = new CentralisedLogger.CentralisedLogManager(Properties.Settings.Default.CentralisedLoggingPath, false);
-			loadAlarmsManager = new LoadAlarms.LoadAlarmsManager(this, DeserializeLoadAlarmsConfig(Properties.Settings.Default.LoadAlarmsConfig));
+			loadAlarmsManager = new LoadAlarmsManager(this, DeserializeLoadAlarmsConfig(Properties.Settings.Default.LoadAlarmsConfig));
 			LoadAlarmsDialog.baseStation = this;
 
 			ApplyRights();
@@ -413,7 +412,7 @@ namespace BaseStationNet
 				{
 					deserialized = serializer.Deserialize<List<LoadAlarmsConfigItem>>(serialized);
 				}
-				catch (System.Exception e)
+				catch (Exception e)
 				{
 					Console.WriteLine("Failed to deserialize load alarms config: {0}", e.ToString());
 				}
@@ -433,10 +432,10 @@ namespace BaseStationNet
 					// failure still leaves it in effect for this session.
 					loadAlarmsManager.SetConfiguration(config);
 					var serialized = serializer.Serialize(config);
-					BaseStationNet.Properties.Settings.Default.LoadAlarmsConfig = serialized;
-					BaseStationNet.Properties.Settings.Default.Save();
+					Properties.Settings.Default.LoadAlarmsConfig = serialized;
+					Properties.Settings.Default.Save();
 				}
-				catch (System.Exception e)
+				catch (Exception e)
 				{
 					Console.WriteLine("Failed to serialize load alarms config: {0}", e.ToString());
 				}
@@ -454,9 +453,9 @@ namespace BaseStationNet
 			var folderBrowserDialog = new System.Windows.Forms.FolderBrowserDialog();
 			folderBrowserDialog.Description = "Select the directory in which to save logs.";
 			folderBrowserDialog.ShowNewFolderButton = true;
-			if (Directory.Exists(BaseStationNet.Properties.Settings.Default.CentralisedLoggingPath))
+			if (Directory.Exists(Properties.Settings.Default.CentralisedLoggingPath))
 			{
-				folderBrowserDialog.SelectedPath = BaseStationNet.Properties.Settings.Default.CentralisedLoggingPath;
+				folderBrowserDialog.SelectedPath = Properties.Settings.Default.CentralisedLoggingPath;
 			}
 
 			var dialogResult = folderBrowserDialog.ShowDialog();
@@ -585,7 +584,7 @@ namespace BaseStationNet
 
 		private static void SaveRTBAsPNG(RenderTargetBitmap bmp, string filename)
 		{
-			var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
+			var enc = new PngBitmapEncoder();
 			enc.Frames.Add(BitmapFrame.Create(bmp));
 
 			using (var stm = File.Create(filename))
@@ -609,7 +608,6 @@ namespace BaseStationNet
 			var portQuery = new ObjectQuery("SELECT * FROM Win32_PnPEntity");
 			using (var searcher = new ManagementObjectSearcher(connectionScope, portQuery))
 			{
-				var portnames = searcher.Get();
 				foreach (ManagementObject item in searcher.Get())
 				{
 					// Only Plug and Play entries whose caption contains "(COM" are listed, which
@@ -686,7 +684,7 @@ namespace BaseStationNet
 
 			Properties.Settings.Default.CentralisedLoggingEnabled = CentralisedLoggingEnabled.IsChecked.HasValue && CentralisedLoggingEnabled.IsChecked.Value;
 			Properties.Settings.Default.CentralisedLoggingPath = CentralisedLoggingPath.Text;
-			centralisedLogManager.SetLoggingDirectory(BaseStationNet.Properties.Settings.Default.CentralisedLoggingPath);
+			centralisedLogManager.SetLoggingDirectory(Properties.Settings.Default.CentralisedLoggingPath);
 			SetCentralisedLoggingState();
 
 			Properties.Settings.Default.Save();
@@ -705,7 +703,7 @@ namespace BaseStationNet
                     telemetryInterface.Close();
                     // The XBee interface is closed first and given half a second to release the
                     // serial port before the BLE interface tries to open the same port.
-                    System.Threading.Thread.Sleep(500); // might be too soon to try re-opening with the BLE interface, it needs to shut down the serial port gracefully first.
+                    Thread.Sleep(500); // might be too soon to try re-opening with the BLE interface, it needs to shut down the serial port gracefully first.
                     telemetryInterface = new BleTelemetryInterface(this);
                     if (!telemetryInterface.Open(Properties.Settings.Default.ComPort))
                     {
@@ -927,7 +925,7 @@ namespace BaseStationNet
 			UpdatingFirmwareCaption.Text = Properties.Resources.Initialising;
 			UpdatingFirmwareOKButton.Visibility = Visibility.Collapsed;
 
-			BackgroundWorker firmwareUpdateWorker = new System.ComponentModel.BackgroundWorker();
+			BackgroundWorker firmwareUpdateWorker = new BackgroundWorker();
 			firmwareUpdateWorker.DoWork += new DoWorkEventHandler(firmwareUpdateWorker_DoWork);
 			// An exception thrown by the update ends it like a failed update.
 			firmwareUpdateWorker.RunWorkerCompleted += (s, args) =>
@@ -960,7 +958,7 @@ namespace BaseStationNet
 			// query. The loop stops as soon as the tile's bootloader type changes from Unchecked.
 			for (int i = 0; i < 5 && cell.BootloaderType == Device.BootloaderType.Unchecked; i++)
 			{
-				var queried = telemetryInterface.AskForConfigValue(Address, 52, true, originalSenderAddress);
+				var queried = telemetryInterface.AskForConfigValue(Address, (ushort)ConfigValueTypes.ConfigValue_BootloaderType, true, originalSenderAddress);
 				if (queried)
 				{
 					gotResponse = true;
@@ -1044,7 +1042,7 @@ namespace BaseStationNet
 				string tempFile = Path.GetTempFileName();
 				// The file is recreated empty so CompressHexFile writes into a zero-length file.
 				File.Create(tempFile).Close();
-				if (TelemetryNet.FirmwareFileManager.CompressHexFile(filename, tempFile))
+				if (FirmwareFileManager.CompressHexFile(filename, tempFile))
 				{
 					try
 					{
@@ -1090,19 +1088,19 @@ namespace BaseStationNet
 			UpdatingFirmwareScreen.Visibility = Visibility.Collapsed;
 		}
 
-		internal void RemoveCell(DeviceDetailsControl DeviceDetailsControl)
+		internal void RemoveCell(DeviceDetailsControl deviceDetailsControl)
 		{
-			CellList.Children.Remove(DeviceDetailsControl);
-			Cells.Remove(DeviceDetailsControl);
+			CellList.Children.Remove(deviceDetailsControl);
+			Cells.Remove(deviceDetailsControl);
 			// A removed tile goes back into the addable list only if it is still live, meaning in
 			// contact, not handheld, not in the bootloader and not powered down.
-			if (!DeviceDetailsControl.ContactLost && !DeviceDetailsControl.IsHandheld && !DeviceDetailsControl.InBootloader && !DeviceDetailsControl.PoweredDownCell)
-				UpdateAddableTiles(DeviceDetailsControl.ReportInData, DeviceDetailsControl.DeviceChannel);
+			if (!deviceDetailsControl.ContactLost && !deviceDetailsControl.IsHandheld && !deviceDetailsControl.InBootloader && !deviceDetailsControl.PoweredDownCell)
+				UpdateAddableTiles(deviceDetailsControl.ReportInData, deviceDetailsControl.DeviceChannel);
 
 			// The connected-address entry is dropped only for interfaces that need connections to
 			// receive data.
-			if (telemetryInterface.RequiresConnectionsForData() && telemetryInterface.AddressIsConnected(DeviceDetailsControl.Address))
-				telemetryInterface.RemoveConnectedAddress(DeviceDetailsControl.Address);
+			if (telemetryInterface.RequiresConnectionsForData() && telemetryInterface.AddressIsConnected(deviceDetailsControl.Address))
+				telemetryInterface.RemoveConnectedAddress(deviceDetailsControl.Address);
 		}
 
 		internal bool SyncCellToNetwork(DeviceDetailsControl deviceDetailsControl)
@@ -1133,12 +1131,12 @@ namespace BaseStationNet
 			}));
 		}
 
-		public void ShowFileDownloadDialog(bool p, IEnumerable<string> files, iDeviceView device)
+		public void ShowFileDownloadDialog(bool show, IEnumerable<string> files, iDeviceView device)
 		{
 			Dispatcher.BeginInvoke(new Action(() =>
 			{
 				downloadingDevice = (DeviceDetailsControl)device;
-				if (p)
+				if (show)
 				{
 					DownloadFilesScreen.Visibility = Visibility.Visible;
 					SetFileDownloadProgress(-1);
@@ -1370,7 +1368,7 @@ namespace BaseStationNet
 
 				int failCount = 0;
 				// "StabilityTest.csv" becomes "StabilityTest.final.csv", beside the raw file.
-				string finalFilename = System.IO.Path.ChangeExtension(StabilityTestReportFilename, ".final.csv");
+				string finalFilename = Path.ChangeExtension(StabilityTestReportFilename, ".final.csv");
 				using (var sw = new StreamWriter(finalFilename, false))
 				{
 					sw.WriteLine("Base station Stability Test Final Report - test completed " + DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString());
@@ -1535,10 +1533,10 @@ namespace BaseStationNet
 
 		private void TileHolderBorder_Drop(object sender, DragEventArgs e)
 		{
-			var data = e.Data.GetData(typeof(System.UInt64));
+			var data = e.Data.GetData(typeof(ulong));
 			if (data != null)
 			{
-				var deviceSerial = (System.UInt64)data;
+				var deviceSerial = (ulong)data;
 				var addableCell = FindAddableCellByAddress(deviceSerial);
 				if (addableCell != null)
 				{
@@ -1734,11 +1732,11 @@ namespace BaseStationNet
 			return result;
 		}
 
-		private void ChannelEnergyScannerBotton_Click(object sender, RoutedEventArgs e)
+		private void ChannelEnergyScannerButton_Click(object sender, RoutedEventArgs e)
 		{
 			// The worker starts before the old bars are cleared. Its results are posted back
 			// through the dispatcher and queue behind this handler.
-			BackgroundWorker energyScanWorker = new System.ComponentModel.BackgroundWorker();
+			BackgroundWorker energyScanWorker = new BackgroundWorker();
 			energyScanWorker.DoWork += new DoWorkEventHandler(energyScanWorker_DoWork);
 			energyScanWorker.RunWorkerCompleted += (s, args) =>
 			{
@@ -1776,7 +1774,7 @@ namespace BaseStationNet
 					// Each scan value is negated into dBm, so 85 becomes -85. The most negative
 					// value is marked as the quietest, best channel.
 					int rssiDbm = -(rssi);
-					var gotGraphRow = new GraphRow
+					var graphRow = new GraphRow
 					{
 						Channel = NextChannel,
 						Signal = rssiDbm,
@@ -1786,10 +1784,10 @@ namespace BaseStationNet
 					if (rssiDbm < minActivity)
 					{
 						minActivity = rssiDbm;
-						minChannel = gotGraphRow;
+						minChannel = graphRow;
 					}
 
-					EnergyScannerGraphHolderPanel.Children.Add(gotGraphRow);
+					EnergyScannerGraphHolderPanel.Children.Add(graphRow);
 					NextChannel++;
 					// Rows are labelled from channel 12 and stop after channel 23, so at most
 					// twelve rows are drawn even if the scan returns more values.

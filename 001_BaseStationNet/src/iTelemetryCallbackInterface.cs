@@ -17,7 +17,7 @@ namespace BaseStationNet
 
     public interface iTelemetryCallbackInterface
     {
-        void ShowFileDownloadDialog(bool p, IEnumerable<string> files, iDeviceView device);
+        void ShowFileDownloadDialog(bool show, IEnumerable<string> files, iDeviceView device);
         /// <summary>
         /// Message is optional and defaults to an empty string, so callers reporting progress alone
         /// may omit it.

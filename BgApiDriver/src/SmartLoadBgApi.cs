@@ -566,6 +566,9 @@ namespace BgApiDriver
                 {
                     case ble_error.ble_err_success:
                     case ble_error.ble_err_not_connected:
+                        // The link is gone from here on, so the next command connects afresh
+                        // instead of using the handle before the disconnected event clears it.
+                        remoteDevice.ConnectionHandle = -1;
                         break;
                 }
             }
